@@ -66,7 +66,7 @@ namespace JournalWork
         public List<int> ClassLevelIds { get; set; }
 
         [JsonPropertyName("class_units")]
-        public List<class_unit> ClassUnits { get; set; }
+        public List<ClassUnit> ClassUnits { get; set; }
 
         [JsonPropertyName("ec_field_id")]
         public int EcFieldId { get; set; }

@@ -41,7 +41,7 @@ namespace JournalWork
             var homeBased = new HashSet<long>(
                 (classes ?? new List<UnitClass>())
                 .Where(c => c.HomeBased)
-                .Select(c => c.Id));
+                .Select(c => (long)c.Id));
 
             // Факт по группе: множество (день, номер урока), чтобы один урок не считался дважды.
             var taught = new Dictionary<long, HashSet<(DateTime day, int number)>>();

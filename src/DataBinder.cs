@@ -45,7 +45,6 @@ namespace JournalWork
             // The output lists are new copies, so callers that change Events or SemestrErrors do
             // not touch the raw input lists.
             Events = new List<Event_>(EventsRaw);
-            SemestrErrors = new List<Semestr_>(SemestrRaw);
 
             // LstSemestr is not rebuilt here. It is only guaranteed to be non-null after Process.
             if (LstSemestr == null)
@@ -88,6 +87,7 @@ namespace JournalWork
                 {
                     Name = row.Name,
                     kod = row.kod,
+                    Tutor = row.Tutor,
                     Student = row.Student,
                     Subj = row.Subj,
                     Class_ = row.Class_,

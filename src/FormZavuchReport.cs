@@ -389,16 +389,16 @@ namespace JournalWork
             var report = ZavuchReportBuilder.Build(
                 parallel: parallel,
                 building: building,
-                ds: _main.dsEvent ?? new List<Event_>(),
-                dsSemestr: _main.dsSemestr ?? new List<Semestr_>(),
-                dsDomashka: _main.dsHomework ?? new List<Spisok>(),
-                dsGroup: _main.dsGroup ?? new List<Group>(),
-                dsTutor: _main.dsTutor ?? new List<Tutor>(),
-                dsLesson: _main.dsLesson ?? new List<Lesson>(),
-                dsMarks: _main.dsMarks ?? new List<Mark>(),
-                dsControl: _main.dsControl ?? new List<ControlForm>(),
-                periodFrom: from,
-                periodTo: to);
+                events: _main.dsEvent ?? new List<Event_>(),
+                semestrErrors: _main.dsSemestr ?? new List<Semestr_>(),
+                homeworkStat: _main.dsHomework ?? new List<Spisok>(),
+                allGroups: _main.dsGroup ?? new List<Group>(),
+                tutors: _main.dsTutor ?? new List<Tutor>(),
+                lessons: _main.dsLesson ?? new List<Lesson>(),
+                marks: _main.dsMarks ?? new List<Mark>(),
+                controls: _main.dsControl ?? new List<ControlForm>(),
+                periodStart: from,
+                periodEnd: to);
 
             report.ReviewerName = _txtReviewer.Text.Trim();
             report.ReportDate = _dtReportDate.Value;

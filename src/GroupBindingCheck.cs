@@ -65,7 +65,7 @@ namespace JournalWork
             foreach (var s in students)
             {
                 if (s == null || s.Deleted || s.Groups == null) continue;
-                var perGroup = new Dictionary<long, (DateTime, StudentGroupLink)>();
+                var perGroup = new Dictionary<long, (DateTime bind, StudentGroupLink link)>();
                 foreach (var lk in s.Groups)
                 {
                     DateTime? d = ParseDate(lk.BeginDate);

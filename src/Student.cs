@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 
 namespace JournalWork {
 
-    public class Student
+    public class Students
     {
         [JsonPropertyName("id")]
         public int Id { get; set; }
@@ -45,7 +45,7 @@ namespace JournalWork {
         public int StudyModeId { get; set; }
 
         [JsonPropertyName("user_name")]
-        public string UserName { get; set; }
+        public string Name { get; set; }
 
         [JsonPropertyName("short_name")]
         public string ShortName { get; set; }
@@ -97,7 +97,7 @@ namespace JournalWork {
         public string PhoneNumberEzd { get; set; }
 
         [JsonPropertyName("class_unit")]
-        public ClassUnit ClassUnit { get; set; }
+        public ClassUnit class_unit { get; set; }
 
         /// <summary>
         /// Properties typed object receive a JsonElement from System.Text.Json, not a typed value.
@@ -143,7 +143,7 @@ namespace JournalWork {
         public object LastSignInAt { get; set; }
 
         [JsonPropertyName("groups")]
-        public List<object> Groups { get; set; }
+        public List<StudentGroupLink> Groups { get; set; }
 
         [JsonPropertyName("marks")]
         public List<object> Marks { get; set; }
@@ -180,6 +180,30 @@ namespace JournalWork {
 
         [JsonPropertyName("left_on_registry")]
         public object LeftOnRegistry { get; set; }
+
+        public string FullName { get; set; }
+        public string Class_ { get; set; }
+    }
+
+    /// <summary>
+    /// A student's link to a group; the dates are text in dd.MM.yyyy form.
+    /// </summary>
+    public class StudentGroupLink
+    {
+        [JsonPropertyName("id")]
+        public long Id { get; set; }
+
+        [JsonPropertyName("begin_date")]
+        public string BeginDate { get; set; }
+
+        [JsonPropertyName("end_date")]
+        public string EndDate { get; set; }
+
+        [JsonPropertyName("subject_id")]
+        public long SubjectId { get; set; }
+
+        [JsonPropertyName("class_unit_ids")]
+        public List<long> ClassUnitIds { get; set; }
     }
 
     public class ClassUnit

@@ -1,0 +1,259 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Zuby.ADGV;
+
+namespace JournalWork
+{
+    /// <summary>
+    /// Главное окно: открытие архива журнала, анализ и вкладки с его результатами.
+    /// </summary>
+    public partial class FormSkin : MaterialSkin.Controls.MaterialForm
+    {
+        public static FormSkin mainForm;
+
+        /// <summary>Рабочая папка программы (с разделителем в конце).</summary>
+        public string PathData;
+
+        // ----- Данные открытого архива -----
+        public ArchiveDataLoader Archive { get; private set; } = new ArchiveDataLoader();
+        public string JournalFile { get; private set; }
+        public DateTime AnalysisDate { get; private set; } = DateTime.Today;
+
+        public List<Group> dsGroup = new List<Group>();
+        public List<Students> dsStudents = new List<Students>();
+        public List<Lesson> dsLesson = new List<Lesson>();
+        public List<Mark> dsMarks = new List<Mark>();
+        public List<Attendance> dsAttendance = new List<Attendance>();
+        public List<ControlForm> dsControl = new List<ControlForm>();
+        public List<AttestationPeriod> dsAttestation = new List<AttestationPeriod>();
+
+        // ----- Результаты анализа -----
+        public List<Tutor> dsTutor = new List<Tutor>();
+        public List<Building> dsBuilding = new List<Building>();
+        public List<Event_> dsEvent = new List<Event_>();
+        public List<Semestr_> dsSemestr = new List<Semestr_>();
+        public List<Spisok> dsSpisok = new List<Spisok>();
+        public List<Spisok> dsHomework = new List<Spisok>();
+
+        /// <summary>Окно авторизации, прошедшее проверку лицензии (null — проверки не было).</summary>
+        private FormShow _login;
+
+        private MenuStrip menuMain;
+        private ToolStripMenuItem menuFile;
+        private ToolStripMenuItem menuOpen;
+        private ToolStripMenuItem menuExit;
+        private TabControl tabMain;
+        private TabPage tabPage26;
+        private ComboBox monitorWeek;
+        private AdvancedDataGridView monitoringDataGridView;
+        private ContextMenuStrip monitoringMenu;
+        private ToolStripComboBox toolStripComboBox2;
+        private Label lStatus;
+
+        public FormSkin()
+        {
+            mainForm = this;
+            PathData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JournalWork")
+                       + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(PathData);
+            InitializeComponent();
+            Shown += async (s, e) => await OnShownAsync();
+        }
+
+        private async Task OnShownAsync()
+        {
+            // Без --skip-auth сначала проверка лицензии; без неё окно закрывается.
+            if (!Program.SkipAuth)
+            {
+                _login = new FormShow();
+                _login.ShowDialog(this);
+                if (!FormShow.Autorized)
+                {
+                    Close();
+                    return;
+                }
+                FormShow.SecurityQuestion answer = await _login.RecheckAsync();
+                if (_login.ServerIsNewer(answer))
+                    await _login.UpdateAsync(_login.UPD, answer.version, answer.desc);
+            }
+
+            if (!string.IsNullOrEmpty(Program.JournalFilePath))
+                OpenArchiveAndReport(OfferNewer(Program.JournalFilePath));
+        }
+
+        /// <summary>Если рядом лежит более новая выгрузка, предлагает открыть её.</summary>
+        private string OfferNewer(string path)
+        {
+            string newer = JournalArchive.FindNewer(path);
+            if (newer != null && MessageBox.Show(this,
+                    "В папке есть более новый архив:\n" + Path.GetFileName(newer) + "\n\nОткрыть его?",
+                    "Архив журнала", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+                return newer;
+            return path;
+        }
+
+        private void OpenArchiveAndReport(string path)
+        {
+            try
+            {
+                UseWaitCursor = true;
+                OpenArchive(path);
+            }
+            catch (Exception ex)
+            {
+                lStatus.Text = "Архив не открыт: " + ex.Message;
+                MessageBox.Show(this, "Не удалось открыть архив:\n" + ex.Message, "Архив журнала",
+                    MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            finally
+            {
+                UseWaitCursor = false;
+            }
+        }
+
+        /// <summary>
+        /// Загружает архив в списки окна; дата анализа — дата выгрузки из имени файла.
+        /// </summary>
+        public void OpenArchive(string path)
+        {
+            var loader = new ArchiveDataLoader();
+            loader.Load(path);
+
+            Archive = loader;
+            JournalFile = path;
+            AnalysisDate = JournalArchive.AnalysisDate(path, DateTime.Now);
+            dsGroup = loader.Groups;
+            dsStudents = loader.Students;
+            dsLesson = loader.Lessons;
+            dsMarks = loader.Marks;
+            dsAttendance = loader.Attendances;
+            dsControl = loader.Controls;
+            dsAttestation = loader.Attestations;
+
+            Text = "JournalWork — " + Path.GetFileName(path);
+            lStatus.Text = string.Format("Архив {0}: учеников {1}, групп {2}, уроков {3}, отметок {4}. Дата анализа {5:dd.MM.yyyy}.",
+                Path.GetFileName(path), dsStudents.Count, dsGroup.Count, dsLesson.Count, dsMarks.Count, AnalysisDate);
+        }
+
+        private void menuOpen_Click(object sender, EventArgs e)
+        {
+            using (var dlg = new OpenFileDialog())
+            {
+                dlg.Title = "Открыть архив журнала";
+                dlg.Filter = "Архив журнала (*.zip)|*.zip";
+                if (dlg.ShowDialog(this) != DialogResult.OK)
+                    return;
+                OpenArchiveAndReport(OfferNewer(dlg.FileName));
+            }
+        }
+
+        /// <summary>
+        /// Подписи столбцов детализации мониторинга: значение и «всего» — по категории.
+        /// </summary>
+        private void monitoringFillHeader(Tuple<string, string> tuple, MonitoringCategory category)
+        {
+            var headers = new Dictionary<string, string>
+            {
+                ["Name"] = "Период",
+                ["Tutor"] = category.Code == "schedule_fill" ? "Класс" : "Учитель",
+                ["Subj"] = "Предмет",
+                ["Class_"] = "Класс",
+                ["ClassNum"] = "Параллель",
+                ["Value"] = tuple.Item1,
+                ["Total"] = tuple.Item2,
+                ["Percent"] = "%",
+                ["Percentage"] = "%"
+            };
+            foreach (DataGridViewColumn col in monitoringDataGridView.Columns)
+            {
+                if (headers.TryGetValue(col.DataPropertyName, out string text))
+                    col.HeaderText = text;
+                // Пустой заголовок второго столбца значит, что он не нужен (средний балл).
+                if (col.DataPropertyName == "Total" && string.IsNullOrEmpty(tuple.Item2))
+                    col.Visible = false;
+            }
+        }
+
+        /// <summary>Таблица из списка объектов (в том числе анонимных): столбец на свойство.</summary>
+        public DataTable ToDataTableDynamic(List<object> list)
+        {
+            var table = new DataTable();
+            if (list == null || list.Count == 0)
+                return table;
+            var props = list[0].GetType().GetProperties();
+            foreach (var p in props)
+                table.Columns.Add(p.Name, Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType);
+            foreach (object item in list)
+                table.Rows.Add(props.Select(p => p.GetValue(item) ?? DBNull.Value).ToArray());
+            return table;
+        }
+
+        private void InitializeComponent()
+        {
+            menuMain = new MenuStrip();
+            menuFile = new ToolStripMenuItem("Файл");
+            menuOpen = new ToolStripMenuItem("Открыть архив...");
+            menuExit = new ToolStripMenuItem("Выход");
+            tabMain = new TabControl();
+            tabPage26 = new TabPage("Мониторинг");
+            monitorWeek = new ComboBox();
+            monitoringDataGridView = new AdvancedDataGridView();
+            monitoringMenu = new ContextMenuStrip();
+            toolStripComboBox2 = new ToolStripComboBox();
+            lStatus = new Label();
+            SuspendLayout();
+            //
+            // menuMain
+            //
+            menuOpen.ShortcutKeys = Keys.Control | Keys.O;
+            menuOpen.Click += menuOpen_Click;
+            menuExit.Click += (s, e) => Close();
+            menuFile.DropDownItems.AddRange(new ToolStripItem[] { menuOpen, new ToolStripSeparator(), menuExit });
+            menuMain.Items.Add(menuFile);
+            menuMain.Dock = DockStyle.Top;
+            //
+            // tabPage26 (мониторинг)
+            //
+            monitorWeek.DropDownStyle = ComboBoxStyle.DropDownList;
+            monitorWeek.Location = new Point(8, 8);
+            monitorWeek.Size = new Size(320, 24);
+            toolStripComboBox2.DropDownStyle = ComboBoxStyle.DropDownList;
+            toolStripComboBox2.Items.AddRange(new object[] { "Класс", "Учитель", "Школа" });
+            monitoringMenu.Items.Add(toolStripComboBox2);
+            monitoringDataGridView.Location = new Point(8, 40);
+            monitoringDataGridView.Size = new Size(960, 520);
+            monitoringDataGridView.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
+            monitoringDataGridView.ReadOnly = true;
+            monitoringDataGridView.AllowUserToAddRows = false;
+            monitoringDataGridView.ContextMenuStrip = monitoringMenu;
+            tabPage26.Controls.Add(monitorWeek);
+            tabPage26.Controls.Add(monitoringDataGridView);
+            tabMain.TabPages.Add(tabPage26);
+            tabMain.Dock = DockStyle.Fill;
+            //
+            // lStatus
+            //
+            lStatus.Dock = DockStyle.Bottom;
+            lStatus.Height = 22;
+            lStatus.Text = "Откройте архив журнала: Файл → Открыть архив...";
+            //
+            // FormSkin
+            //
+            ClientSize = new Size(1000, 640);
+            Controls.Add(tabMain);
+            Controls.Add(lStatus);
+            Controls.Add(menuMain);
+            MainMenuStrip = menuMain;
+            StartPosition = FormStartPosition.CenterScreen;
+            Text = "JournalWork";
+            ResumeLayout(false);
+            PerformLayout();
+        }
+    }
+}
