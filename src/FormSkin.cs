@@ -40,6 +40,9 @@ namespace JournalWork
         public List<Semestr_> dsSemestr = new List<Semestr_>();
         public List<Spisok> dsSpisok = new List<Spisok>();
         public List<Spisok> dsHomework = new List<Spisok>();
+        public RootCollection LstSemestr = new RootCollection();
+        /// <summary>Период, в который попадает дата анализа.</summary>
+        public ItemRoot CurrentPeriod;
 
         /// <summary>Окно авторизации, прошедшее проверку лицензии (null — проверки не было).</summary>
         private FormShow _login;
@@ -48,6 +51,9 @@ namespace JournalWork
         private ToolStripMenuItem menuFile;
         private ToolStripMenuItem menuOpen;
         private ToolStripMenuItem menuExit;
+        private ToolStripMenuItem menuExportErrors;
+        private TabPage tabFaults;
+        private DataGridView faultsGrid;
         private TabControl tabMain;
         private TabPage tabPage26;
         private ComboBox monitorWeek;
@@ -69,22 +75,29 @@ namespace JournalWork
         private async Task OnShownAsync()
         {
             // Без --skip-auth сначала проверка лицензии; без неё окно закрывается.
-            if (!Program.SkipAuth)
+            if (!await CheckLicenceAsync())
             {
-                _login = new FormShow();
-                _login.ShowDialog(this);
-                if (!FormShow.Autorized)
-                {
-                    Close();
-                    return;
-                }
-                FormShow.SecurityQuestion answer = await _login.RecheckAsync();
-                if (_login.ServerIsNewer(answer))
-                    await _login.UpdateAsync(_login.UPD, answer.version, answer.desc);
+                Close();
+                return;
             }
 
             if (!string.IsNullOrEmpty(Program.JournalFilePath))
                 OpenArchiveAndReport(OfferNewer(Program.JournalFilePath));
+        }
+
+        /// <summary>Окно авторизации и проверка обновления; true — работать можно.</summary>
+        private async Task<bool> CheckLicenceAsync()
+        {
+            if (Program.SkipAuth)
+                return true;
+            _login = new FormShow();
+            _login.ShowDialog(this);
+            if (!FormShow.Autorized)
+                return false;
+            FormShow.SecurityQuestion answer = await _login.RecheckAsync();
+            if (_login.ServerIsNewer(answer))
+                await _login.UpdateAsync(_login.UPD, answer.version, answer.desc);
+            return true;
         }
 
         /// <summary>Если рядом лежит более новая выгрузка, предлагает открыть её.</summary>
@@ -118,7 +131,8 @@ namespace JournalWork
         }
 
         /// <summary>
-        /// Загружает архив в списки окна; дата анализа — дата выгрузки из имени файла.
+        /// Загружает архив в списки окна и анализирует его; дата анализа — дата выгрузки из имени
+        /// файла.
         /// </summary>
         public void OpenArchive(string path)
         {
@@ -136,9 +150,43 @@ namespace JournalWork
             dsControl = loader.Controls;
             dsAttestation = loader.Attestations;
 
+            Analyze();
+
             Text = "JournalWork — " + Path.GetFileName(path);
-            lStatus.Text = string.Format("Архив {0}: учеников {1}, групп {2}, уроков {3}, отметок {4}. Дата анализа {5:dd.MM.yyyy}.",
-                Path.GetFileName(path), dsStudents.Count, dsGroup.Count, dsLesson.Count, dsMarks.Count, AnalysisDate);
+            lStatus.Text = string.Format("Архив {0}: учеников {1}, групп {2}, уроков {3}, отметок {4}. Дата анализа {5:dd.MM.yyyy}, период {6}.",
+                Path.GetFileName(path), dsStudents.Count, dsGroup.Count, dsLesson.Count, dsMarks.Count, AnalysisDate,
+                CurrentPeriod?.ID ?? "—");
+            FillFaults();
+            if (_login != null && FormShow.Autorized)
+                _ = _login.SendJournalAsync(Path.GetFileName(path) + ": нарушений " + (dsEvent.Count + dsSemestr.Count),
+                    dsEvent.Count + dsSemestr.Count == 0);
+        }
+
+        /// <summary>Анализ журнала: периоды, итоги учеников, нарушения, статистика ДЗ.</summary>
+        private void Analyze()
+        {
+            LstSemestr = SemestrPIAS.Periods(dsAttestation);
+            CurrentPeriod = SemestrPIAS.Current(LstSemestr, AnalysisDate);
+            var semestrRaw = new List<Semestr_>();
+            dsSpisok = SemestrPIAS.BuildSpisok(LstSemestr, dsGroup, dsStudents, dsMarks, dsLesson, dsAttestation,
+                dsControl, AnalysisDate, semestrRaw);
+            var eventsRaw = TypeReportClass.LessonEvents(dsLesson, dsGroup, dsMarks, dsAttendance, Archive.Homework,
+                Archive.HomeworkAbsences, dsControl, AnalysisDate);
+            eventsRaw.AddRange(GroupBindingCheck.Analyze(dsGroup, dsStudents, dsLesson, dsAttestation, null, AnalysisDate));
+
+            var binder = new DataBinder
+            {
+                Lessons = dsLesson, Groups = dsGroup, Students = dsStudents, Marks = dsMarks,
+                Attendances = dsAttendance, Homework = Archive.Homework, Controls = dsControl,
+                Attestations = dsAttestation, EventsRaw = eventsRaw, SemestrRaw = semestrRaw,
+                CurrentDate = AnalysisDate
+            };
+            binder.Process();
+            dsEvent = binder.Events;
+            dsSemestr = binder.SemestrErrors;
+            dsHomework = TypeReportClass.HomeworkStats(dsLesson, dsGroup, Archive.Homework, AnalysisDate);
+            dsTutor = TypeReportClass.Tutors(dsStudents, dsGroup, dsLesson);
+            dsBuilding = TypeReportClass.Buildings(dsLesson);
         }
 
         private void menuOpen_Click(object sender, EventArgs e)
@@ -200,6 +248,9 @@ namespace JournalWork
             menuFile = new ToolStripMenuItem("Файл");
             menuOpen = new ToolStripMenuItem("Открыть архив...");
             menuExit = new ToolStripMenuItem("Выход");
+            menuExportErrors = new ToolStripMenuItem("Экспорт ошибок в Excel...");
+            tabFaults = new TabPage("Ошибки журнала");
+            faultsGrid = new DataGridView();
             tabMain = new TabControl();
             tabPage26 = new TabPage("Мониторинг");
             monitorWeek = new ComboBox();
@@ -214,7 +265,8 @@ namespace JournalWork
             menuOpen.ShortcutKeys = Keys.Control | Keys.O;
             menuOpen.Click += menuOpen_Click;
             menuExit.Click += (s, e) => Close();
-            menuFile.DropDownItems.AddRange(new ToolStripItem[] { menuOpen, new ToolStripSeparator(), menuExit });
+            menuExportErrors.Click += menuExportErrors_Click;
+            menuFile.DropDownItems.AddRange(new ToolStripItem[] { menuOpen, menuExportErrors, new ToolStripSeparator(), menuExit });
             menuMain.Items.Add(menuFile);
             menuMain.Dock = DockStyle.Top;
             //
@@ -234,6 +286,16 @@ namespace JournalWork
             monitoringDataGridView.ContextMenuStrip = monitoringMenu;
             tabPage26.Controls.Add(monitorWeek);
             tabPage26.Controls.Add(monitoringDataGridView);
+            //
+            // tabFaults (ошибки журнала)
+            //
+            faultsGrid.Dock = DockStyle.Fill;
+            faultsGrid.ReadOnly = true;
+            faultsGrid.AllowUserToAddRows = false;
+            faultsGrid.Name = "faultsGrid";
+            faultsGrid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.AllCells;
+            tabFaults.Controls.Add(faultsGrid);
+            tabMain.TabPages.Add(tabFaults);
             tabMain.TabPages.Add(tabPage26);
             tabMain.Dock = DockStyle.Fill;
             //

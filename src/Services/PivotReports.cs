@@ -201,7 +201,7 @@ namespace JournalWork.Services
         /// Вклад одной отметки: если выставлен вес — он приоритетнее формы контроля;
         /// иначе вес формы контроля; иначе 1.
         /// </summary>
-        private static double MarkWeight(Mark m, Dictionary<long, int> controlFormWeights)
+        internal static double MarkWeight(Mark m, Dictionary<long, int> controlFormWeights)
         {
             // Only a positive weight counts. Zero or a negative weight falls through to the
             // control-form weight, then to 1, so the result is always positive.
