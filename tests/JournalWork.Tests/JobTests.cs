@@ -70,5 +70,53 @@ namespace JournalWork.Tests
                 Assert.True(ws.Cell(4, 1).IsEmpty());
             }
         }
+
+        [Fact]
+        public void ExportErrors_WritesTheFaultsOfTheCurrentPeriod()
+        {
+            string zip = TestArchive.Write(TestArchive.School());
+            string output = Path.Combine(TestArchive.NewDir(), "faults.xlsx");
+
+            int code = TestArchive.RunProgram("--export-errors", output, "--journal-file", zip, "--skip-auth");
+
+            Assert.Equal(0, code);
+            using (var wb = new XLWorkbook(output))
+            {
+                var ws = wb.Worksheet(FormSkin.FaultsSheet);
+                Assert.Equal("Как исправить", ws.Cell(1, 10).GetString());
+                // 03.09 no homework; 04.09 marked «Без ДЗ» but empty; 05–06.09 empty and no homework.
+                Assert.Equal(new[] { 85, 3, 3, 85, 3, 85 }, Enumerable.Range(2, 6).Select(r => (int)ws.Cell(r, 1).GetDouble()));
+                Assert.Equal("Сидорова М. И.", ws.Cell(2, 3).GetString());
+                Assert.Equal("03.09.2024", ws.Cell(2, 8).GetString());
+                Assert.True(ws.Cell(8, 1).IsEmpty());
+            }
+        }
+
+        [Fact]
+        public void YearIssues_KeepsOnlyTheChosenParallel()
+        {
+            string zip = TestArchive.Write(TestArchive.School());
+            string dir = TestArchive.NewDir();
+
+            Assert.Equal(0, TestArchive.RunProgram("--year-issues", Path.Combine(dir, "5.xlsx"), "--year-parallel", "5", "--journal-file", zip));
+            Assert.Equal(0, TestArchive.RunProgram("--year-issues", Path.Combine(dir, "6.xlsx"), "--year-parallel", "6", "--journal-file", zip));
+
+            using (var wb = new XLWorkbook(Path.Combine(dir, "5.xlsx")))
+                Assert.Equal(7, wb.Worksheet(FormSkin.FaultsSheet).LastRowUsed().RowNumber());
+            using (var wb = new XLWorkbook(Path.Combine(dir, "6.xlsx")))
+                Assert.Equal(1, wb.Worksheet(FormSkin.FaultsSheet).LastRowUsed().RowNumber());
+        }
+
+        [Fact]
+        public void ExportErrors_MissingArchive_ExitsOneAndLogsBesideTheOutput()
+        {
+            string output = Path.Combine(TestArchive.NewDir(), "faults.xlsx");
+
+            int code = TestArchive.RunProgram("--export-errors", output, "--journal-file", output + ".zip", "--skip-auth");
+
+            Assert.Equal(1, code);
+            Assert.False(File.Exists(output));
+            Assert.StartsWith("ERROR", File.ReadAllText(output + ".log"));
+        }
     }
 }

@@ -85,5 +85,24 @@ namespace JournalWork.Tests
             Assert.Equal(6, form.Archive.Curricula.Single().Subjects.Single().Hours.Single());
             form.Dispose();
         }
+
+        [Fact]
+        public void OpenArchive_AnalysesItAndShowsTheFaultsOfTheCurrentPeriod()
+        {
+            var form = new FormSkin();
+            form.OpenArchive(TestArchive.Write(TestArchive.School()));
+
+            Assert.Equal("АП1", form.CurrentPeriod.ID);
+            Assert.Equal(new[] { "АП1" }, form.dsSpisok.Select(s => s.Name).Distinct());
+            Assert.Equal(2, form.dsSpisok.Count);
+            Assert.Equal(6, form.dsEvent.Count);
+            Assert.Empty(form.dsSemestr);
+            Assert.Equal(1, form.dsHomework.Single().ball);
+            Assert.Equal("Главный корпус", form.dsTutor.Single().Building);
+            Assert.Equal("Главный корпус", form.dsBuilding.Single().Name);
+            var grid = (DataGridView)form.Controls.Find("faultsGrid", true).Single();
+            Assert.Equal(6, ((System.Data.DataTable)grid.DataSource).Rows.Count);
+            form.Dispose();
+        }
     }
 }
