@@ -61,6 +61,10 @@ namespace JournalWork
         private ContextMenuStrip monitoringMenu;
         private ToolStripComboBox toolStripComboBox2;
         private Label lStatus;
+        private DataGridView monitoringCategoriesGrid;
+        private ProgressBar monitoringProgress;
+        private TabPage tabCurriculum;
+        private DataGridView curriculumGrid;
 
         public FormSkin()
         {
@@ -157,6 +161,8 @@ namespace JournalWork
                 Path.GetFileName(path), dsStudents.Count, dsGroup.Count, dsLesson.Count, dsMarks.Count, AnalysisDate,
                 CurrentPeriod?.ID ?? "—");
             FillFaults();
+            FillMonitoring();
+            FillCurriculum();
             if (_login != null && FormShow.Autorized)
                 _ = _login.SendJournalAsync(Path.GetFileName(path) + ": нарушений " + (dsEvent.Count + dsSemestr.Count),
                     dsEvent.Count + dsSemestr.Count == 0);
@@ -258,6 +264,10 @@ namespace JournalWork
             monitoringMenu = new ContextMenuStrip();
             toolStripComboBox2 = new ToolStripComboBox();
             lStatus = new Label();
+            monitoringCategoriesGrid = new DataGridView();
+            monitoringProgress = new ProgressBar();
+            tabCurriculum = new TabPage("Учебный план");
+            curriculumGrid = new DataGridView();
             SuspendLayout();
             //
             // menuMain
@@ -272,19 +282,46 @@ namespace JournalWork
             //
             // tabPage26 (мониторинг)
             //
+            monitorWeek.Name = "monitorWeek";
             monitorWeek.DropDownStyle = ComboBoxStyle.DropDownList;
             monitorWeek.Location = new Point(8, 8);
             monitorWeek.Size = new Size(320, 24);
             toolStripComboBox2.DropDownStyle = ComboBoxStyle.DropDownList;
             toolStripComboBox2.Items.AddRange(new object[] { "Класс", "Учитель", "Школа" });
+            monitorWeek.SelectedIndexChanged += monitorWeek_SelectedIndexChanged;
+            monitoringProgress.Location = new Point(340, 8);
+            monitoringProgress.Size = new Size(200, 22);
+            toolStripComboBox2.SelectedIndexChanged += toolStripComboBox2_SelectedIndexChanged;
             monitoringMenu.Items.Add(toolStripComboBox2);
-            monitoringDataGridView.Location = new Point(8, 40);
-            monitoringDataGridView.Size = new Size(960, 520);
+            // Перегруппировка детализации — только когда выбран показатель.
+            monitoringMenu.Opening += (s, e) => e.Cancel = tabPage26.Tag == null;
+            monitoringCategoriesGrid.Name = "monitoringCategoriesGrid";
+            monitoringCategoriesGrid.Location = new Point(8, 40);
+            monitoringCategoriesGrid.Size = new Size(960, 200);
+            monitoringCategoriesGrid.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
+            monitoringCategoriesGrid.ReadOnly = true;
+            monitoringCategoriesGrid.AllowUserToAddRows = false;
+            monitoringCategoriesGrid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
+            monitoringCategoriesGrid.MultiSelect = false;
+            monitoringCategoriesGrid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.AllCells;
+            monitoringCategoriesGrid.SelectionChanged += monitoringCategoriesGrid_SelectionChanged;
+            monitoringDataGridView.Name = "monitoringDataGridView";
+            monitoringDataGridView.Location = new Point(8, 248);
+            monitoringDataGridView.Size = new Size(960, 320);
             monitoringDataGridView.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             monitoringDataGridView.ReadOnly = true;
             monitoringDataGridView.AllowUserToAddRows = false;
             monitoringDataGridView.ContextMenuStrip = monitoringMenu;
+            // Столбцы появляются при привязке; подписи ставятся и тогда.
+            monitoringDataGridView.DataBindingComplete += (s, e) =>
+            {
+                MonitoringCategory c = MonitoringCategories.Categories.FirstOrDefault(x => x.Code == (string)tabPage26.Tag);
+                if (c != null)
+                    monitoringFillHeader(c.GetColumnHeaders(), c);
+            };
             tabPage26.Controls.Add(monitorWeek);
+            tabPage26.Controls.Add(monitoringProgress);
+            tabPage26.Controls.Add(monitoringCategoriesGrid);
             tabPage26.Controls.Add(monitoringDataGridView);
             //
             // tabFaults (ошибки журнала)
@@ -297,6 +334,16 @@ namespace JournalWork
             tabFaults.Controls.Add(faultsGrid);
             tabMain.TabPages.Add(tabFaults);
             tabMain.TabPages.Add(tabPage26);
+            //
+            // tabCurriculum (учебный план)
+            //
+            curriculumGrid.Name = "curriculumGrid";
+            curriculumGrid.Dock = DockStyle.Fill;
+            curriculumGrid.ReadOnly = true;
+            curriculumGrid.AllowUserToAddRows = false;
+            curriculumGrid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.AllCells;
+            tabCurriculum.Controls.Add(curriculumGrid);
+            tabMain.TabPages.Add(tabCurriculum);
             tabMain.Dock = DockStyle.Fill;
             //
             // lStatus
