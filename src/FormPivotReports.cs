@@ -85,7 +85,7 @@ namespace JournalWork
                 ColumnWidth = 240,
                 IntegralHeight = false
             };
-            _clbClasses.ItemCheck += (s, e) => BeginInvoke(new Action(UpdateSelectedCount));
+            _clbClasses.ItemCheck += (s, e) => { if (IsHandleCreated) BeginInvoke(new Action(UpdateSelectedCount)); };
             Controls.Add(_clbClasses);
 
             _lblInfo = new Label

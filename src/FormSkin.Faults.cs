@@ -18,7 +18,8 @@ namespace JournalWork
         /// <summary>Файл результата заданий командной строки; при нём окно не показывается.</summary>
         private static string HeadlessOutput => string.IsNullOrEmpty(Program.JournalFilePath)
             ? null
-            : Program.HeadlessExportPath ?? Program.YearIssuesPath;
+            : Program.HeadlessExportPath ?? Program.YearIssuesPath ?? Program.ZavuchReportPath ?? Program.ZavuchAllDir
+              ?? Program.LowMarksPath ?? Program.SpravkaPeriodPath;
 
         protected override void SetVisibleCore(bool value)
         {
@@ -43,11 +44,32 @@ namespace JournalWork
                 if (!await CheckLicenceAsync())
                     throw new InvalidOperationException("Лицензия не подтверждена.");
                 OpenArchive(Program.JournalFilePath);
-                DataTable table = Program.HeadlessExportPath != null
-                    ? FaultsTable(CurrentEvents(), CurrentSemestr())
-                    : FaultsTable(dsEvent.Where(e => Program.YearIssuesParallel <= 0 || e.ClassNum == Program.YearIssuesParallel),
-                                  dsSemestr.Where(e => Program.YearIssuesParallel <= 0 || e.ClassNum == Program.YearIssuesParallel));
-                XlsxWriter.Save(output, new[] { Tuple.Create(FaultsSheet, table) }, null);
+                if (Program.HeadlessExportPath != null || Program.YearIssuesPath != null)
+                {
+                    DataTable table = Program.HeadlessExportPath != null
+                        ? FaultsTable(CurrentEvents(), CurrentSemestr())
+                        : FaultsTable(dsEvent.Where(e => Program.YearIssuesParallel <= 0 || e.ClassNum == Program.YearIssuesParallel),
+                                      dsSemestr.Where(e => Program.YearIssuesParallel <= 0 || e.ClassNum == Program.YearIssuesParallel));
+                    XlsxWriter.Save(output, new[] { Tuple.Create(FaultsSheet, table) }, null);
+                }
+                else if (Program.ZavuchReportPath != null || Program.ZavuchAllDir != null)
+                {
+                    var errors = new List<string>();
+                    using (var dialog = new FormZavuchReport(this))
+                    {
+                        dialog.SelectPeriod(Program.ZavuchPeriod);
+                        if (Program.ZavuchReportPath != null)
+                            dialog.SaveOne(Program.ZavuchReportParallel, Program.ZavuchReportBuilding, output);
+                        else
+                            dialog.SaveAll(output, errors);
+                    }
+                    if (errors.Count > 0)
+                        throw new InvalidOperationException(string.Join("\n", errors));
+                }
+                else if (Program.LowMarksPath != null)
+                    SaveLowMarks(output, LowMarksRule.Default);
+                else
+                    SaveSpravkaPeriod(output);
                 return 0;
             }
             catch (Exception ex)

@@ -52,6 +52,7 @@ namespace JournalWork
         private ToolStripMenuItem menuOpen;
         private ToolStripMenuItem menuExit;
         private ToolStripMenuItem menuExportErrors;
+        private ToolStripMenuItem menuReports;
         private TabPage tabFaults;
         private DataGridView faultsGrid;
         private TabControl tabMain;
@@ -278,6 +279,13 @@ namespace JournalWork
             menuExportErrors.Click += menuExportErrors_Click;
             menuFile.DropDownItems.AddRange(new ToolStripItem[] { menuOpen, menuExportErrors, new ToolStripSeparator(), menuExit });
             menuMain.Items.Add(menuFile);
+            menuReports = new ToolStripMenuItem("Отчёты");
+            menuReports.DropDownItems.Add("Сводные отчёты...", null, menuPivot_Click);
+            menuReports.DropDownItems.Add("Справка для завуча...", null, menuZavuch_Click);
+            menuReports.DropDownItems.Add("ОВЗ и надомники...", null, menuOvz_Click);
+            menuReports.DropDownItems.Add("Низкая накопляемость...", null, menuLowMarks_Click);
+            menuReports.DropDownItems.Add("Справка за период...", null, menuSpravka_Click);
+            menuMain.Items.Add(menuReports);
             menuMain.Dock = DockStyle.Top;
             //
             // tabPage26 (мониторинг)

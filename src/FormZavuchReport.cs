@@ -216,9 +216,7 @@ namespace JournalWork
             List<int> parallelList;
             if (allParallels)
             {
-                parallelList = (_main.dsGroup ?? new List<Group>())
-                    .Where(g => g.ClassLevelId > 1 && !string.IsNullOrEmpty(g.ClassUnitName))
-                    .Select(g => g.ClassLevelId).Distinct().OrderBy(p => p).ToList();
+                parallelList = AllParallels();
                 if (parallelList.Count == 0)
                 {
                     MessageBox.Show("В архиве не найдено ни одной параллели.",
@@ -241,17 +239,7 @@ namespace JournalWork
             List<string> buildingList;
             if (allBuildings)
             {
-                // The batch list is taken only from dsBuilding, unlike the combo box, which also
-                // merges tutor buildings. A building known only from Tutor.Building is produced
-                // here only when it is picked on its own.
-                buildingList = (_main.dsBuilding ?? new List<Building>())
-                    .Select(b => b.Name)
-                    .Where(s => !string.IsNullOrEmpty(s))
-                    .Distinct().OrderBy(b => b).ToList();
-                // An empty string stands for the whole school and is passed to the builder as is;
-                // the file name shows it as "Все_корпуса".
-                if (buildingList.Count == 0)
-                    buildingList.Add(""); // единственный «школьный» корпус
+                buildingList = AllBuildings();
             }
             else
             {
@@ -288,60 +276,8 @@ namespace JournalWork
                 fbd.SelectedPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
                 if (fbd.ShowDialog(this) != DialogResult.OK) return;
 
-                int ok = 0, empty = 0;
                 List<string> errs = new List<string>();
-
-                try
-                {
-                    UseWaitCursor = true;
-                    _btnGenerate.Enabled = false;
-                    _pbProgress.Visible = true;
-                    _pbProgress.Minimum = 0;
-                    _pbProgress.Maximum = totalFiles;
-                    _pbProgress.Value = 0;
-                    int idx = 0;
-                    // DoEvents lets the label and progress bar repaint during the synchronous
-                    // loop; the form stays open and its controls other than Generate remain
-                    // clickable meanwhile.
-                    Application.DoEvents();
-
-                    foreach (int parallel in parallelList)
-                    {
-                        foreach (string corp in buildingList)
-                        {
-                            idx++;
-                            _lblProgress.Text = $"[{idx}/{totalFiles}] Параллель {parallel}, корпус: {(string.IsNullOrEmpty(corp) ? "все" : corp)}";
-                            _pbProgress.Value = idx;
-                            Application.DoEvents();
-
-                            string suggested = BuildSuggestedFileName(parallel, corp);
-                            string outFile = Path.Combine(fbd.SelectedPath, suggested);
-
-                            // Each file is caught on its own so that one failing pair does not
-                            // stop the rest of the batch; only the first five messages are listed
-                            // to the user.
-                            try
-                            {
-                                GenerateOne(parallel, corp, outFile, openAfter: false);
-                                // GenerateOne writes nothing when the report has no class units
-                                // and no NDO rows, so a missing file after the call is counted as
-                                // an empty, skipped report rather than an error.
-                                if (!File.Exists(outFile)) empty++; else ok++;
-                            }
-                            catch (Exception ex)
-                            {
-                                errs.Add($"{parallel} класс / {corp}: {ex.Message}");
-                            }
-                        }
-                    }
-
-                    _lblProgress.Text = $"Готово: {ok} файлов сохранено, {empty} пропущено.";
-                }
-                finally
-                {
-                    UseWaitCursor = false;
-                    _btnGenerate.Enabled = true;
-                }
+                GenerateBatch(parallelList, buildingList, fbd.SelectedPath, errs, out int ok, out int empty);
 
                 string msg = $"Сгенерировано: {ok} справок.\n";
                 if (empty > 0) msg += $"Пропущено пустых: {empty}.\n";
@@ -359,6 +295,123 @@ namespace JournalWork
                 DialogResult = DialogResult.OK;
                 Close();
             }
+        }
+
+        /// <summary>Параллели выше первой, в которых есть классы.</summary>
+        private List<int> AllParallels()
+        {
+            return (_main.dsGroup ?? new List<Group>())
+                .Where(g => g.ClassLevelId > 1 && !string.IsNullOrEmpty(g.ClassUnitName))
+                .Select(g => g.ClassLevelId).Distinct().OrderBy(p => p).ToList();
+        }
+
+        /// <summary>Корпуса пакетной генерации; пустая строка — школа целиком.</summary>
+        private List<string> AllBuildings()
+        {
+            // The batch list is taken only from dsBuilding, unlike the combo box, which also
+            // merges tutor buildings. A building known only from Tutor.Building is produced
+            // here only when it is picked on its own.
+            var buildingList = (_main.dsBuilding ?? new List<Building>())
+                .Select(b => b.Name)
+                .Where(s => !string.IsNullOrEmpty(s))
+                .Distinct().OrderBy(b => b).ToList();
+            // An empty string stands for the whole school and is passed to the builder as is;
+            // the file name shows it as "Все_корпуса".
+            if (buildingList.Count == 0)
+                buildingList.Add(""); // единственный «школьный» корпус
+            return buildingList;
+        }
+
+        /// <summary>Справки по всем парам «параллель × корпус» в папку.</summary>
+        private void GenerateBatch(List<int> parallelList, List<string> buildingList, string folder,
+            List<string> errs, out int ok, out int empty)
+        {
+            int totalFiles = parallelList.Count * buildingList.Count;
+            ok = 0;
+            empty = 0;
+            try
+            {
+                UseWaitCursor = true;
+                _btnGenerate.Enabled = false;
+                _pbProgress.Visible = true;
+                _pbProgress.Minimum = 0;
+                _pbProgress.Maximum = totalFiles;
+                _pbProgress.Value = 0;
+                int idx = 0;
+                // DoEvents lets the label and progress bar repaint during the synchronous
+                // loop; the form stays open and its controls other than Generate remain
+                // clickable meanwhile.
+                Application.DoEvents();
+
+                foreach (int parallel in parallelList)
+                {
+                    foreach (string corp in buildingList)
+                    {
+                        idx++;
+                        _lblProgress.Text = $"[{idx}/{totalFiles}] Параллель {parallel}, корпус: {(string.IsNullOrEmpty(corp) ? "все" : corp)}";
+                        _pbProgress.Value = idx;
+                        Application.DoEvents();
+
+                        string suggested = BuildSuggestedFileName(parallel, corp);
+                        string outFile = Path.Combine(folder, suggested);
+
+                        // Each file is caught on its own so that one failing pair does not
+                        // stop the rest of the batch; only the first five messages are listed
+                        // to the user.
+                        try
+                        {
+                            GenerateOne(parallel, corp, outFile, openAfter: false);
+                            // GenerateOne writes nothing when the report has no class units
+                            // and no NDO rows, so a missing file after the call is counted as
+                            // an empty, skipped report rather than an error.
+                            if (!File.Exists(outFile)) empty++; else ok++;
+                        }
+                        catch (Exception ex)
+                        {
+                            errs.Add($"{parallel} класс / {corp}: {ex.Message}");
+                        }
+                    }
+                }
+
+                _lblProgress.Text = $"Готово: {ok} файлов сохранено, {empty} пропущено.";
+            }
+            finally
+            {
+                UseWaitCursor = false;
+                _btnGenerate.Enabled = true;
+            }
+        }
+
+        /// <summary>
+        /// Выбирает период по имени без учёта регистра (пустое — весь учебный год).
+        /// </summary>
+        internal void SelectPeriod(string name)
+        {
+            int index = string.IsNullOrEmpty(name) ? 0 : _cmbPeriod.Items.Cast<string>().ToList()
+                .FindIndex(p => string.Equals(p, name, StringComparison.OrdinalIgnoreCase));
+            if (index < 0)
+                throw new ArgumentException("В архиве нет периода " + name);
+            _cmbPeriod.SelectedIndex = index;
+        }
+
+        /// <summary>Одна справка без диалогов; параллель 0 — самая младшая выше первой.</summary>
+        internal void SaveOne(int parallel, string building, string outFile)
+        {
+            if (parallel == 0)
+                parallel = AllParallels().FirstOrDefault();
+            File.Delete(outFile);
+            GenerateOne(parallel, building ?? "", outFile, openAfter: false);
+            if (!File.Exists(outFile))
+                throw new InvalidOperationException($"Справка пуста: нет классов {parallel} параллели" +
+                    (string.IsNullOrEmpty(building) ? "" : " в корпусе " + building));
+        }
+
+        /// <summary>Пакет справок, как «Все параллели» × «Все корпуса» диалога.</summary>
+        internal int SaveAll(string folder, List<string> errs)
+        {
+            Directory.CreateDirectory(folder);
+            GenerateBatch(AllParallels(), AllBuildings(), folder, errs, out int ok, out _);
+            return ok;
         }
 
         private int GenerateOne(int parallel, string building, string outFile, bool openAfter)

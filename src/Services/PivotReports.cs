@@ -108,7 +108,7 @@ namespace JournalWork.Services
         }
 
         /// <summary>Текст итоговой: без оценки → «б/о», не аттестован → «н/а», АЗ → «АЗ».</summary>
-        private static string MarkText(FinalMark fm)
+        internal static string MarkText(FinalMark fm)
         {
             // The order matters: "б/о" wins over a numeric value, and a numeric value wins over
             // "АЗ" and "н/а". Null means the mark adds nothing to the cell.
