@@ -118,5 +118,94 @@ namespace JournalWork.Tests
             Assert.False(File.Exists(output));
             Assert.StartsWith("ERROR", File.ReadAllText(output + ".log"));
         }
+
+        private static string DocxText(string path)
+        {
+            using (var doc = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Open(path, false))
+                return string.Join("\n", doc.MainDocumentPart.Document.Body.Descendants<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().Select(p => p.InnerText));
+        }
+
+        [Fact]
+        public void ZavuchReport_WritesTheRemarksOfTheLowestParallel()
+        {
+            string zip = TestArchive.Write(TestArchive.School());
+            string output = Path.Combine(TestArchive.NewDir(), "r.docx");
+
+            Assert.Equal(0, TestArchive.RunProgram("--zavuch-report", output, "--journal-file", zip, "--zavuch-period", "АП1"));
+
+            string text = DocxText(output);
+            Assert.Contains("по проверке журналов 5-А класса", text);
+            Assert.Contains("Не выставлены отметки в полном объёме за работу «Контрольная работа» 02.09.2024 (нет у 1 из 2)", text);
+            Assert.Contains("Не выдано дом.задание 03.09.2024, 05.09.2024, 06.09.2024", text);
+            Assert.Contains("2. Не всегда выдаются домашние задания после проведённых уроков (Сидорова М. И.);", text);
+        }
+
+        [Fact]
+        public void ZavuchReport_UnknownPeriodOrParallel_ExitsOne()
+        {
+            string zip = TestArchive.Write(TestArchive.School());
+            string dir = TestArchive.NewDir();
+
+            Assert.Equal(1, TestArchive.RunProgram("--zavuch-report", Path.Combine(dir, "a.docx"), "--journal-file", zip, "--zavuch-period", "АП9"));
+            Assert.Equal(1, TestArchive.RunProgram("--zavuch-report", Path.Combine(dir, "b.docx"), "--journal-file", zip, "--zavuch-parallel", "9"));
+
+            Assert.Contains("ап9", File.ReadAllText(Path.Combine(dir, "a.docx.log")));
+            Assert.Contains("9 параллели", File.ReadAllText(Path.Combine(dir, "b.docx.log")));
+        }
+
+        [Fact]
+        public void ZavuchAll_WritesOneFilePerParallelAndBuildingNamedAsTheDialogNamesThem()
+        {
+            string zip = TestArchive.Write(TestArchive.School());
+            string dir = Path.Combine(TestArchive.NewDir(), "all");
+
+            Assert.Equal(0, TestArchive.RunProgram("--zavuch-all", dir, "--journal-file", zip));
+
+            string file = Directory.GetFiles(dir).Select(Path.GetFileName).Single();
+            Assert.Equal("Справка_ЭЖ_5_класс_Главный_корпус_" + System.DateTime.Today.ToString("dd.MM.yyyy") + ".docx", file);
+        }
+
+        [Fact]
+        public void LowMarks_ListsPupilsBelowTheNormOfTheCurrentPeriod()
+        {
+            string zip = TestArchive.Write(TestArchive.School());
+            string output = Path.Combine(TestArchive.NewDir(), "low.xlsx");
+
+            Assert.Equal(0, TestArchive.RunProgram("--low-marks", output, "--journal-file", zip, "--skip-auth"));
+
+            using (var wb = new XLWorkbook(output))
+            {
+                var ws = wb.Worksheet("По учителям");
+                Assert.Equal("Низкая накопляемость оценок: АП1 (на 10.09.2024)", ws.Cell(1, 1).GetString());
+                // Five lessons in one week: five hours, so the norm is five marks.
+                Assert.Equal(new object[] { "Иванов Иван", "5-А", "Математика", "Сидорова М. И.", 2.0, 5.0, 5.0, 5.0, 5.0 },
+                    Enumerable.Range(1, 9).Select(c => ws.Cell(6, c).Value.IsNumber ? (object)ws.Cell(6, c).GetDouble() : ws.Cell(6, c).GetString()));
+                Assert.Equal("Петров Пётр", ws.Cell(7, 1).GetString());
+            }
+        }
+
+        [Fact]
+        public void SpravkaPeriod_ListsTheFinalsOfTheCurrentTrimesterAndWhoIsMissing()
+        {
+            var school = TestArchive.School();
+            var pupils = ((object[])school["students.json"]).ToList();
+            pupils.Add(new { id = 4, user_name = "Новенький Илья", class_unit = new { id = 10, name = "5-А" } });
+            school["students.json"] = pupils;
+            string zip = TestArchive.Write(school);
+            string output = Path.Combine(TestArchive.NewDir(), "period.xlsx");
+
+            Assert.Equal(0, TestArchive.RunProgram("--spravka-period", output, "--journal-file", zip, "--skip-auth"));
+
+            using (var wb = new XLWorkbook(output))
+            {
+                var ws = wb.Worksheet("1 триместр");
+                Assert.Equal("Отметка", ws.Cell(1, 7).GetString());
+                Assert.Equal(("Иванов Иван", "АП1", "5", 5.0), (ws.Cell(2, 3).GetString(), ws.Cell(2, 6).GetString(), ws.Cell(2, 7).GetString(), ws.Cell(2, 8).GetDouble()));
+                Assert.Equal("б/о", ws.Cell(3, 7).GetString());
+                var absent = wb.Worksheet(FormSkin.AbsentSheet);
+                Assert.Equal(("Новенький Илья", "5-А"), (absent.Cell(2, 1).GetString(), absent.Cell(2, 2).GetString()));
+                Assert.True(absent.Cell(3, 1).IsEmpty());
+            }
+        }
     }
 }
