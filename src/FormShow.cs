@@ -115,15 +115,15 @@ namespace JournalWork
         private async Task AutorizeAsync()
         {
             Cursor = Cursors.WaitCursor;
-            var body = new StringContent(JsonSerializer.Serialize(new
-            {
-                email = userEmail,
-                password = userPass,
-                hwid = GetHWID(),
-                version
-            }), Encoding.UTF8, "application/json");
             try
             {
+                var body = new StringContent(JsonSerializer.Serialize(new
+                {
+                    email = userEmail,
+                    password = userPass,
+                    hwid = GetHWID(),
+                    version
+                }), Encoding.UTF8, "application/json");
                 Autorized = false;
                 HttpResponseMessage response = await _httpClient.PostAsync(API + "/check", body);
                 if (response == null || response.StatusCode != HttpStatusCode.OK)

@@ -41,6 +41,7 @@ namespace JournalWork.Tests
         {
             var form = new FormSkin();
             FormShow login = null;
+            string status = null;
             var timer = new Timer { Interval = 100 };
             timer.Tick += async (s, e) =>
             {
@@ -52,6 +53,7 @@ namespace JournalWork.Tests
                 login.AcceptButton.PerformClick();
                 for (int i = 0; i < 100 && login.Cursor == Cursors.WaitCursor; i++)
                     await System.Threading.Tasks.Task.Delay(100);
+                status = login.Controls.OfType<Label>().Single(l => l.Name == "lStatus").Text;
                 login.Close();
             };
             timer.Start();
@@ -60,6 +62,7 @@ namespace JournalWork.Tests
 
             Assert.NotNull(login);
             Assert.False(FormShow.Autorized);
+            Assert.StartsWith("Ошибка авторизации", status);
             Assert.True(form.IsDisposed);
         }
 
