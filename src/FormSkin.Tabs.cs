@@ -45,7 +45,15 @@ namespace JournalWork
             MonitoringModule.students = dsStudents;
             MonitoringModule.form = this;
             ItemRoot period = MonitoringModule.GetSemestrByDate(week, LstSemestr) ?? CurrentPeriod ?? new ItemRoot();
-            MonitoringModule.CalculateAll(week, period, p => { monitoringProgress.Value = p; monitoringProgress.Update(); });
+            try
+            {
+                MonitoringModule.CalculateAll(week, period, p => { monitoringProgress.Value = p; monitoringProgress.Update(); });
+            }
+            catch (Exception ex)
+            {
+                // Показатели не сходятся с данными архива — остальные вкладки работают.
+                lStatus.Text = "Мониторинг не рассчитан: " + ex.Message;
+            }
 
             var table = new DataTable();
             table.Columns.Add("Показатель");
