@@ -12,15 +12,6 @@ namespace JournalWork
     {
         public const string AbsentSheet = "Отсутствия в периоде";
 
-        /// <summary>Период группы по её расписанию аттестации, удовлетворяющий условию.</summary>
-        private Period GroupPeriod(Group g, Func<Period, bool> match)
-        {
-            return dsAttestation
-                .Where(a => a.Periods != null && (!g.AttestationPeriodsScheduleId.HasValue || a.Id == g.AttestationPeriodsScheduleId.Value))
-                .SelectMany(a => a.Periods)
-                .FirstOrDefault(match);
-        }
-
         /// <summary>ОВЗ и надомники открытого архива; возвращает число учеников.</summary>
         public int SaveOvz(string path)
         {
@@ -34,13 +25,13 @@ namespace JournalWork
         public void SaveLowMarks(string path, LowMarksRule rule)
         {
             var tutors = SemestrPIAS.Tutors(dsLesson);
-            var pupils = dsStudents.Where(s => !s.Deleted).GroupBy(s => s.Id).ToDictionary(g => (long)g.Key, g => g.First());
+            var pupils = SemestrPIAS.Pupils(dsStudents);
             var marksOf = dsMarks.ToLookup(m => (m.StudentProfileId, m.GroupId));
             var lessonsOf = dsLesson.ToLookup(l => l.GroupId);
             var candidates = new List<LowMarksCandidate>();
             foreach (Group g in dsGroup.Where(g => g.ClassLevelId > 1 && g.StudentIds != null))
             {
-                Period p = GroupPeriod(g, x => LowMarksReport.IsCurrent(x.BeginDate, x.EndDate, AnalysisDate));
+                Period p = SemestrPIAS.PeriodOf(g, dsAttestation, x => LowMarksReport.IsCurrent(x.BeginDate, x.EndDate, AnalysisDate));
                 if (p == null) continue;
                 var lessons = lessonsOf[g.Id].Where(l => l.IsoDateTime.Date >= p.BeginDate.Date && l.IsoDateTime.Date <= p.EndDate.Date).ToList();
                 var dates = lessons.Select(l => l.IsoDateTime.Date).ToList();
@@ -73,12 +64,12 @@ namespace JournalWork
             if (CurrentPeriod == null)
                 throw new InvalidOperationException("В архиве нет аттестационных периодов.");
             var tutors = SemestrPIAS.Tutors(dsLesson);
-            var pupils = dsStudents.Where(s => !s.Deleted).GroupBy(s => s.Id).ToDictionary(g => (long)g.Key, g => g.First());
+            var pupils = SemestrPIAS.Pupils(dsStudents);
             var rows = new List<Vedomost>();
             var periodIds = new HashSet<int>();
             foreach (Group g in dsGroup.Where(g => g.StudentIds != null).OrderBy(g => g.ClassLevelId).ThenBy(g => g.ClassUnitName).ThenBy(g => g.SubjectName))
             {
-                Period p = GroupPeriod(g, x => x.Name == CurrentPeriod.ID);
+                Period p = SemestrPIAS.PeriodOf(g, dsAttestation, x => x.Name == CurrentPeriod.ID);
                 if (p == null) continue;
                 periodIds.Add(p.Id);
                 foreach (long id in g.StudentIds)

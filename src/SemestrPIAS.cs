@@ -43,11 +43,8 @@ namespace JournalWork
             DateTime date, List<Semestr_> errors)
         {
             var lessonDays = lessons.ToLookup(l => l.GroupId, l => l.IsoDateTime.Date);
-            var formW = new Dictionary<long, int>();
-            foreach (var cf in controls ?? new List<ControlForm>())
-                if (cf.Weight.HasValue && cf.Weight.Value > 0 && !formW.ContainsKey(cf.Id))
-                    formW[cf.Id] = cf.Weight.Value;
-            var byId = students.Where(s => !s.Deleted).GroupBy(s => s.Id).ToDictionary(g => (long)g.Key, g => g.First());
+            var formW = Services.PivotReports.FormWeights(controls);
+            var byId = Pupils(students);
             var marksOf = marks.Where(m => m.Name >= 2 && m.Name <= 5)
                 .ToLookup(m => (m.StudentProfileId, m.GroupId));
             var tutors = Tutors(lessons);
@@ -56,7 +53,7 @@ namespace JournalWork
             foreach (ItemRoot period in periods.Where(p => p.dt1 <= date.Date))
                 foreach (Group g in groups.Where(g => g.ClassLevelId > 1 && g.StudentIds != null))
                 {
-                    Period own = PeriodOf(g, period.ID, attestations);
+                    Period own = PeriodOf(g, attestations, p => p.Name == period.ID);
                     DateTime from = own?.BeginDate.Date ?? period.dt1, to = own?.EndDate.Date ?? period.dt2;
                     bool open = from <= date.Date && to >= date.Date;
                     bool held = lessonDays[g.Id].Any(d => d >= from && d <= to && d <= date.Date);
@@ -114,13 +111,19 @@ namespace JournalWork
                     .OrderByDescending(t => t.Count()).ThenBy(t => t.Key).First().Key);
         }
 
-        /// <summary>Период с этим именем из расписания аттестации группы.</summary>
-        private static Period PeriodOf(Group g, string name, List<AttestationPeriod> attestations)
+        /// <summary>Период из расписания аттестации группы, удовлетворяющий условию.</summary>
+        public static Period PeriodOf(Group g, List<AttestationPeriod> attestations, Func<Period, bool> match)
         {
             return (attestations ?? new List<AttestationPeriod>())
                 .Where(a => a.Periods != null && (!g.AttestationPeriodsScheduleId.HasValue || a.Id == g.AttestationPeriodsScheduleId.Value))
                 .SelectMany(a => a.Periods)
-                .FirstOrDefault(p => p.Name == name);
+                .FirstOrDefault(match);
+        }
+
+        /// <summary>Ученики, кроме выбывших, по id.</summary>
+        public static Dictionary<long, Students> Pupils(List<Students> students)
+        {
+            return students.Where(s => !s.Deleted).GroupBy(s => s.Id).ToDictionary(g => (long)g.Key, g => g.First());
         }
     }
 }

@@ -212,6 +212,18 @@ namespace JournalWork.Services
             return 1d;
         }
 
+        /// <summary>Веса форм контроля по их id.</summary>
+        internal static Dictionary<long, int> FormWeights(List<ControlForm> controlForms)
+        {
+            var formW = new Dictionary<long, int>();
+            // Only positive form weights are kept, and the first entry wins for a duplicate form
+            // id.
+            foreach (var cf in controlForms ?? new List<ControlForm>())
+                if (cf.Weight.HasValue && cf.Weight.Value > 0 && !formW.ContainsKey(cf.Id))
+                    formW[cf.Id] = cf.Weight.Value;
+            return formW;
+        }
+
         /// <summary>Есть ли в архиве веса (расширение ≥ 1.6.6 выгружает их) — иначе среднее будет простым.</summary>
         public static bool HasWeights(List<Mark> marks, List<ControlForm> controlForms)
         {
@@ -246,12 +258,7 @@ namespace JournalWork.Services
             IEnumerable<string> classNames, bool byPeriod, List<ControlForm> controlForms = null)
         {
             // вес формы контроля — запасной (если в самой отметке веса нет)
-            var formW = new Dictionary<long, int>();
-            // Only positive form weights are kept, and the first entry wins for a duplicate form
-            // id.
-            foreach (var cf in controlForms ?? new List<ControlForm>())
-                if (cf.Weight.HasValue && cf.Weight.Value > 0 && !formW.ContainsKey(cf.Id))
-                    formW[cf.Id] = cf.Weight.Value;
+            var formW = FormWeights(controlForms);
 
             var periodOrder = PeriodOrder(attestation);
             var subjNames = SubjectNames(groups);
