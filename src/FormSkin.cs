@@ -301,11 +301,12 @@ namespace JournalWork
             monitoringProgress.Size = new Size(200, 22);
             toolStripComboBox2.SelectedIndexChanged += toolStripComboBox2_SelectedIndexChanged;
             monitoringMenu.Items.Add(toolStripComboBox2);
-            // Перегруппировка детализации — только когда выбран показатель.
-            monitoringMenu.Opening += (s, e) => e.Cancel = tabPage26.Tag == null;
+            // Перегруппировка детализации — только когда у выбранного показателя есть её строки.
+            monitoringMenu.Opening += (s, e) => e.Cancel = !(MonitoringCategories.Categories.FirstOrDefault(c => c.Code == (string)tabPage26.Tag)?.metric.datail?.Count > 0);
             monitoringCategoriesGrid.Name = "monitoringCategoriesGrid";
             monitoringCategoriesGrid.Location = new Point(8, 40);
-            monitoringCategoriesGrid.Size = new Size(960, 200);
+            // Все показатели видны без прокрутки.
+            monitoringCategoriesGrid.Size = new Size(960, monitoringCategoriesGrid.ColumnHeadersHeight + MonitoringCategories.Categories.Count * monitoringCategoriesGrid.RowTemplate.Height + 3);
             monitoringCategoriesGrid.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             monitoringCategoriesGrid.ReadOnly = true;
             monitoringCategoriesGrid.AllowUserToAddRows = false;
@@ -313,9 +314,11 @@ namespace JournalWork
             monitoringCategoriesGrid.MultiSelect = false;
             monitoringCategoriesGrid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.AllCells;
             monitoringCategoriesGrid.SelectionChanged += monitoringCategoriesGrid_SelectionChanged;
+            // Под Mono ширина столбцов по содержимому считается, только когда таблица видна.
+            monitoringCategoriesGrid.VisibleChanged += (s, e) => monitoringCategoriesGrid.AutoResizeColumns();
             monitoringDataGridView.Name = "monitoringDataGridView";
-            monitoringDataGridView.Location = new Point(8, 248);
-            monitoringDataGridView.Size = new Size(960, 320);
+            monitoringDataGridView.Location = new Point(8, monitoringCategoriesGrid.Bottom + 8);
+            monitoringDataGridView.Size = new Size(960, 560 - monitoringCategoriesGrid.Bottom);
             monitoringDataGridView.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             monitoringDataGridView.ReadOnly = true;
             monitoringDataGridView.AllowUserToAddRows = false;

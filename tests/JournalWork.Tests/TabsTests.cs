@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
@@ -49,6 +50,7 @@ namespace JournalWork.Tests
                 week.SelectedIndex = 0;   // 01.09–07.09: five lessons, three of them empty
                 ChooseCategory(form, "e_journal");
 
+                Assert.Equal(MonitoringCategories.Categories.Count, Find<DataGridView>(form, "monitoringCategoriesGrid").DisplayedRowCount(false));
                 var categories = (DataTable)Find<DataGridView>(form, "monitoringCategoriesGrid").DataSource;
                 DataRow journal = categories.Rows.Cast<DataRow>().Single(r => (string)r["Показатель"] == "Работа с электронным журналом");
                 Assert.Equal(40.0.ToString("N2") + " %", journal["Значение"]);
@@ -65,9 +67,17 @@ namespace JournalWork.Tests
         {
             InShownWindow(form =>
             {
-                ChooseCategory(form, "knowledge_quality");
-                var menu = Find<DataGridView>(form, "monitoringDataGridView").ContextMenuStrip;
+                var grid = Find<DataGridView>(form, "monitoringDataGridView");
+                var menu = grid.ContextMenuStrip;
                 var combo = (ToolStripComboBox)menu.Items[0];
+                // Nothing computes lessons_actual: its details stay null and the menu does not open.
+                ChooseCategory(form, "lessons_actual");
+                menu.Show(grid, Point.Empty);
+                Assert.False(menu.Visible);
+
+                ChooseCategory(form, "knowledge_quality");
+                menu.Show(grid, Point.Empty);
+                Assert.True(menu.Visible);
 
                 combo.SelectedItem = "Учитель";
 
