@@ -64,6 +64,7 @@ namespace JournalWork
                 table.Rows.Add(c.Name, c.metric.CalculatePercent, c.metric.Info, c.metric.getState() ? "да" : "нет");
             int selected = monitoringCategoriesGrid.CurrentRow?.Index ?? -1;
             monitoringCategoriesGrid.DataSource = table;
+            monitoringCategoriesGrid.AutoResizeColumns();
             if (selected >= 0)
                 monitoringCategoriesGrid.CurrentCell = monitoringCategoriesGrid.Rows[selected].Cells[0];
             ShowMonitoringDetails();
