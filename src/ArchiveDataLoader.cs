@@ -118,12 +118,14 @@ namespace JournalWork
                 Curricula = JsonSerializer.Deserialize<List<CurriculaPlan>>(curriculaJson, _jsonOpts);
             if (jsonFiles.TryGetValue("periods.json", out var periodsJson))
             {
-                // ap.Periods is enumerated without a null check.
                 Attestations = JsonSerializer.Deserialize<List<AttestationPeriod>>(periodsJson, _jsonOpts);
-                // Приводим имена периодов к виду "АП<номер>".
+                // Приводим имена периодов к виду "АП<номер>"; запись без списка периодов получает пустой.
                 foreach (var ap in Attestations)
+                {
+                    ap.Periods = ap.Periods ?? new List<Period>();
                     foreach (var p in ap.Periods)
-                        p.Name = "АП" + ParseInt(System.Text.RegularExpressions.Regex.Replace(p.Name, "[^0-9]", ""));
+                        p.Name = "АП" + ParseInt(System.Text.RegularExpressions.Regex.Replace(p.Name ?? "", "[^0-9]", ""));
+                }
             }
         }
 

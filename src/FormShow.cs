@@ -80,8 +80,18 @@ namespace JournalWork
                 Cursor = Cursors.WaitCursor;
                 string fileName = "journal_work_setup.exe";
                 string url = urlDownload + fileName;
-                byte[] data = await _httpClient.GetByteArrayAsync(url);
-                File.WriteAllBytes(FormSkin.mainForm.PathData + fileName, data);
+                try
+                {
+                    byte[] data = await _httpClient.GetByteArrayAsync(url);
+                    File.WriteAllBytes(FormSkin.mainForm.PathData + fileName, data);
+                }
+                catch (Exception ex)
+                {
+                    Cursor = Cursors.Default;
+                    MessageBox.Show("Не удалось загрузить обновление:\n" + ex.Message, "Обновление программы",
+                        MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return;
+                }
                 Cursor = Cursors.Default;
                 Properties.Settings.Default.version = version;
                 Process.Start(new ProcessStartInfo(FormSkin.mainForm.PathData + fileName) { UseShellExecute = true });

@@ -84,12 +84,12 @@ namespace JournalWork
 						{
 							List<dynamic> SubjIds = b.Select(x => x.Subj).Distinct().ToList();
 							// Knowledge quality counts distinct students, not marks: a student
-							// with any 4 or 5 in the group's subjects counts once, out of all
+							// with only 4s and 5s in the group's subjects counts once, out of all
 							// distinct students graded in those subjects.
-							value_ = dsSpisok.Where((Spisok m) => m.Name == b.Key.Name && m.Tutor == b.Key.Tutor && SubjIds.Contains(m.Subj) && (m.ball == 4 || m.ball == 5)).GroupBy(pet => new
+							value_ = dsSpisok.Where((Spisok m) => m.Name == b.Key.Name && m.Tutor == b.Key.Tutor && SubjIds.Contains(m.Subj)).GroupBy(pet => new
 							{
 								Student = pet.Student
-							}).Count();
+							}).Count(g => g.All(m => m.ball == 4 || m.ball == 5));
 							total_ = dsSpisok.Where((Spisok m) => m.Name == b.Key.Name && m.Tutor == b.Key.Tutor && b.Select(x => x.Subj).ToList().Contains(m.Subj)).GroupBy(pet => new
 							{
 								Student = pet.Student
@@ -187,10 +187,10 @@ namespace JournalWork
 						case "knowledge_quality":
 						{
 							List<dynamic> SubjIds = b.Select(x => x.Subj).Distinct().ToList();
-							value_ = dsSpisok.Where((Spisok m) => m.Name == b.Key.Name && SubjIds.Contains(m.Subj) && (m.ball == 4 || m.ball == 5)).GroupBy(pet => new
+							value_ = dsSpisok.Where((Spisok m) => m.Name == b.Key.Name && SubjIds.Contains(m.Subj)).GroupBy(pet => new
 							{
 								Student = pet.Student
-							}).Count();
+							}).Count(g => g.All(m => m.ball == 4 || m.ball == 5));
 							total_ = dsSpisok.Where((Spisok m) => m.Name == b.Key.Name && SubjIds.Contains(m.Subj)).GroupBy(pet => new
 							{
 								Student = pet.Student

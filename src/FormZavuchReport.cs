@@ -65,13 +65,12 @@ namespace JournalWork
             // что dsBuilding может быть пуст или содержать «внутреннее»
             // имя корпуса, тогда как у учителя хранится реальное
             // человеко-читаемое имя (например, «Новый корпус»).
-            var dsbuKnown = ((_main.dsBuilding ?? new List<Building>()).Select(b => b.Name).Where(s => !string.IsNullOrEmpty(s)).Distinct().OrderBy(b => b).ToList());
+            var dsbuKnown = ((_main.dsBuilding ?? new List<Building>()).Select(b => b.Name?.Trim()).Where(s => !string.IsNullOrEmpty(s)).Distinct().OrderBy(b => b).ToList());
             var tutorBuKnown = (_main.dsTutor ?? new List<Tutor>())
                 .Where(t => !string.IsNullOrEmpty(t.Building))
                 .Select(t => t.Building.Trim())
                 .Distinct().ToList();
-            // Union already removes duplicates, but tutor names are trimmed while dsBuilding names
-            // are not, so the same building with stray spaces can still appear twice.
+            // Both lists hold trimmed names, so Union lists a building with stray spaces once.
             foreach (var buildingName in dsbuKnown.Union(tutorBuKnown).Distinct().OrderBy(b => b).ToList())
                 _cmbBuilding.Items.Add(buildingName);
             _cmbBuilding.SelectedIndex = 0;
@@ -264,7 +263,16 @@ namespace JournalWork
                     sfd.FileName = suggested;
                     sfd.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
                     if (sfd.ShowDialog(this) != DialogResult.OK) return;
-                    GenerateOne(parallel, corp, sfd.FileName, openAfter: true);
+                    try
+                    {
+                        GenerateOne(parallel, corp, sfd.FileName, openAfter: true);
+                    }
+                    catch (Exception ex)
+                    {
+                        UseWaitCursor = false;
+                        MessageBox.Show("Ошибка при формировании справки:\n" + ex.Message, "Справка для завуча",
+                            MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    }
                 }
                 return;
             }
@@ -333,14 +341,15 @@ namespace JournalWork
             {
                 UseWaitCursor = true;
                 _btnGenerate.Enabled = false;
+                _cmbPeriod.Enabled = _txtReviewer.Enabled = _dtReportDate.Enabled = false;
                 _pbProgress.Visible = true;
                 _pbProgress.Minimum = 0;
                 _pbProgress.Maximum = totalFiles;
                 _pbProgress.Value = 0;
                 int idx = 0;
                 // DoEvents lets the label and progress bar repaint during the synchronous
-                // loop; the form stays open and its controls other than Generate remain
-                // clickable meanwhile.
+                // loop; the form stays open, but Generate and the period, reviewer and date
+                // fields that every file of the batch reads stay disabled meanwhile.
                 Application.DoEvents();
 
                 foreach (int parallel in parallelList)
@@ -360,6 +369,9 @@ namespace JournalWork
                         // to the user.
                         try
                         {
+                            // A same-named file of an earlier run is removed first, so only a
+                            // file written now counts as saved.
+                            File.Delete(outFile);
                             GenerateOne(parallel, corp, outFile, openAfter: false);
                             // GenerateOne writes nothing when the report has no class units
                             // and no NDO rows, so a missing file after the call is counted as
@@ -379,6 +391,7 @@ namespace JournalWork
             {
                 UseWaitCursor = false;
                 _btnGenerate.Enabled = true;
+                _cmbPeriod.Enabled = _txtReviewer.Enabled = _dtReportDate.Enabled = true;
             }
         }
 
@@ -416,9 +429,8 @@ namespace JournalWork
 
         private int GenerateOne(int parallel, string building, string outFile, bool openAfter)
         {
-            // This cursor is only cleared after a successful save; if Build or Save throws, it
-            // stays on until the caller's finally block, and in single-file mode nothing resets
-            // it.
+            // This cursor is only cleared after a successful save; if Build or Save throws, the
+            // caller resets it (the batch's finally block, the single-file catch).
             UseWaitCursor = true;
             Application.DoEvents();
 
@@ -459,8 +471,9 @@ namespace JournalWork
             int rowCount = report.Rows.Count + report.NdoRows.Count;
 
             // A report with no class units and no NDO rows is not written. In single-file mode the
-            // message below still says it was saved.
-            if (report.ClassUnits.Count > 0 || report.NdoRows.Count > 0)
+            // message below then says so and offers no file to open.
+            bool saved = report.ClassUnits.Count > 0 || report.NdoRows.Count > 0;
+            if (saved)
             {
                 ZavuchDocxWriter.Save(report, outFile);
             }
@@ -470,7 +483,11 @@ namespace JournalWork
             // reports once for all files after the loop.
             if (openAfter)
             {
-                if (MessageBox.Show(
+                if (!saved)
+                    MessageBox.Show($"Справка не сохранена: в {parallel} параллели" +
+                        (string.IsNullOrEmpty(building) ? "" : " в корпусе " + building) + " нет классов.",
+                        "Справка для завуча", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                else if (MessageBox.Show(
                         $"Справка сохранена:\n{outFile}\n\n" +
                         $"Результат: {report.Rows.Count} строк (основной таблицы), " +
                         $"{report.NdoRows.Count} строк НДО.\n" +

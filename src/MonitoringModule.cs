@@ -284,17 +284,19 @@ namespace JournalWork
                      // First() requires every GroupId in lessons_week to exist in groups.
                      var gr = groups.Where(m => m.Id == b.Key.GroupId).First();
                      int q127 = b.Count();
-                     // Each matching event removes one lesson from the filled count. Events match
-                     // on subject, teacher and class unit name, not on group id. For example, 5
-                     // lessons with 1 event leave 4, which is 80.0.
-                     int q126 = q127 - query
-                        .Where(sl => sl.dt >= week.StartDate && sl.dt <= week.EndDate
+                     // Each lesson of the group without a topic that a matching event flags is
+                     // removed from the filled count. Events carry no group id, so they match on
+                     // subject, teacher, class unit name and the lesson's day, and another group's
+                     // event never removes a lesson twice. For example, 5 lessons with 1 event
+                     // leave 4, which is 80.0.
+                     int q126 = q127 - b.Count(l => string.IsNullOrWhiteSpace(l.LessonName) && query
+                        .Any(sl => sl.dt >= week.StartDate && sl.dt <= week.EndDate
                               && sl.kod == 82
                               && sl.Subj == gr.SubjectName
                               && sl.Tutor == b.Key.TeacherName
                               && sl.Class_ == gr.ClassUnitName
-                        )
-                        .Count();
+                              && sl.dt.Date == l.IsoDateTime.Date
+                        ));
                      double r = q127 == 0 ? 0 : q126 <= q127 ? Math.Round(((double)q126 / q127 * 100), 2) : 100;
                      return new
                      {
@@ -572,9 +574,8 @@ namespace JournalWork
                    .ThenBy(x => x.Class_)
                     .ToList<object>();
             pet.metric.Total = 5;
-            // The overall value is the unweighted mean of the row averages. With no rows this is
-            // 0.0/0, which yields NaN.
-            pet.metric.Value = pet.metric.datail.Sum(sl => (double)sl.Value) / pet.metric.datail.Count();
+            // The overall value is the unweighted mean of the row averages; with no rows it is 0.
+            pet.metric.Value = pet.metric.datail.Count == 0 ? 0 : pet.metric.datail.Sum(sl => (double)sl.Value) / pet.metric.datail.Count();
         }
 
         //        2.2.25 %качества: Процентное отношение числа учащихся, обучающихся на «4» и «5», к числу учащихся, обучавшихся в данный период
@@ -602,12 +603,11 @@ namespace JournalWork
                 .ThenBy(x => x.Class_)
                 .ToList<object>();
 
-            // Числитель (v): учащиеся с оценками «4» и «5»
+            // Числитель (v): учащиеся, у которых по всем предметам «4» и «5»
             int v = spisok
                 .Where(m => m.Name == period.ID && subjects.Any(f => m.Subj.ToLower().Contains(f)))
-                .Where(m => m.ball == 4 || m.ball == 5)
                 .GroupBy(pet => new { pet.Student })
-                .Count();
+                .Count(g => g.All(m => m.ball == 4 || m.ball == 5));
 
             // Знаменатель (t): все учащиеся за период
             int t = spisok

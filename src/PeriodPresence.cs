@@ -65,8 +65,8 @@ namespace JournalWork
             string n = (name ?? "").ToUpperInvariant();
 
             // Name checks run before the length check, so a name containing "ТР" is a trimester
-            // whatever its dates.
-            if (n.Contains("ТР"))
+            // whatever its dates, unless it names a semester ("СЕМЕСТР" itself ends in "ТР").
+            if (n.Contains("ТР") && !n.Contains("СЕМ"))
                 return true;
 
             if (n.Contains("СЕМ") || n.Contains("ПОЛУГОД"))

@@ -77,9 +77,9 @@ namespace JournalWork
             {
                 throw new InvalidOperationException("Сначала вызовите Generate().");
             }
-            // Returns null for a date outside the generated range; time of day on the date is not
-            // stripped, so the last day of a week only matches at midnight.
-            return weeks.FirstOrDefault(w => w.StartDate <= date && w.EndDate >= date);
+            // Returns null for a date outside the generated range; the time of day is dropped, so
+            // any moment of a week's last day matches that week.
+            return weeks.FirstOrDefault(w => w.StartDate <= date.Date && w.EndDate >= date.Date);
         }
     }
 }

@@ -55,10 +55,10 @@ namespace JournalWork.Services
                     string phys = "";
                     if (s.TryGetProperty("physical_training_group_id", out JsonElement pg) && pg.ValueKind != JsonValueKind.Null)
                     {
-                        // A numeric group id becomes its digits, e.g. 4 -> "4". Any other kind
-                        // keeps its raw JSON text, so a string "4" arrives as "\"4\"" with quotes
-                        // and never matches a group label.
+                        // A numeric group id becomes its digits, e.g. 4 -> "4", and a string id
+                        // its text without quotes. Any other kind keeps its raw JSON text.
                         if (pg.ValueKind == JsonValueKind.Number) phys = pg.GetInt32().ToString();
+                        else if (pg.ValueKind == JsonValueKind.String) phys = pg.GetString();
                         else phys = pg.GetRawText();
                     }
 

@@ -53,7 +53,7 @@ namespace JournalWork.Services
                         ws.SheetView.FreezeColumns(2);
                     }
                     ws.Row(1).Height=46;
-                    ws.Columns().AdjustToContents(1,60);
+                    ws.Columns().AdjustToContents(1.0,60.0);
                     // Runs after AdjustToContents so the fitted width is kept only within 22..38
                     // for the first column; the second column keeps its fitted width.
                     if (dt.Columns.Count>0) ws.Column(1).Width=Math.Min(38,Math.Max(22,ws.Column(1).Width));

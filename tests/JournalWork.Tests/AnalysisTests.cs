@@ -158,6 +158,11 @@ namespace JournalWork.Tests
 
             Assert.Equal(new[] { "АП1/Второй/9", "АП2/Первый/11" }, errors.Select(e => e.Name + "/" + e.Student + "/" + e.kod));
             Assert.Equal("Учитель А. А.", errors[1].Tutor);
+
+            // The binder hands each fault on once.
+            var binder = new DataBinder { SemestrRaw = errors };
+            binder.Process();
+            Assert.Equal(new[] { "АП1/Второй/9", "АП2/Первый/11" }, binder.SemestrErrors.Select(e => e.Name + "/" + e.Student + "/" + e.kod));
         }
 
         [Fact]

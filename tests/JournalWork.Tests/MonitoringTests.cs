@@ -76,6 +76,24 @@ namespace JournalWork.Tests
             var schedule = MonitoringCategories.Categories.Single(c => c.Code == "schedule_fill").metric.datail;
             object Get(object row, string name) => row.GetType().GetProperty(name).GetValue(row);
             Assert.Equal(new[] { "3-А:0/8", "7-А:6/8" }, schedule.Select(d => $"{Get(d, "Tutor")}:{Get(d, "Value")}/{Get(d, "Total")}"));
+
+            // A pupil with a 5 in one subject and a 3 in another is no quality pupil.
+            MonitoringModule.CalculateKnowledgeQuality(new ItemRoot { ID = "АП1" }, new List<Spisok>
+            {
+                S("АП1", "Алгебра", "7-А", 7, "Первый", 0, 0, 0, 1, 5, 5.0, 1.0),
+                S("АП1", "Геометрия", "7-А", 7, "Первый", 0, 1, 0, 0, 3, 3.0, 0.36),
+                S("АП1", "Алгебра", "7-А", 7, "Второй", 0, 0, 1, 0, 4, 4.0, 0.64)
+            });
+            Assert.Equal(50, Percent("knowledge_quality"));
+
+            // A second algebra group of the class and teacher, with a topic on the day of group 1's
+            // lesson without one, keeps its lesson filled.
+            MonitoringModule.groups.Add(new Group { Id = 4, SubjectName = "Алгебра", ClassUnitName = "7-А", ClassLevelId = 7, StudentIds = new List<long>() });
+            MonitoringModule.lessons.Add(new Lesson { Id = 41, GroupId = 4, IsoDateTime = Mon, TeacherName = T, LessonName = "Дроби" });
+            MonitoringModule.events.Add(E(82, 0));
+            MonitoringModule.CalculateAll(week, new ItemRoot { ID = "АП1" });
+            var plan = MonitoringCategories.Categories.Single(c => c.Code == "lesson_plan").metric.datail;
+            Assert.Equal(new[] { "3/4", "1/1" }, plan.Where(d => (string)Get(d, "Subj") == "Алгебра").Select(d => $"{Get(d, "Value")}/{Get(d, "Total")}"));
         }
 
         [Fact]
@@ -100,6 +118,7 @@ namespace JournalWork.Tests
             Assert.Equal((new DateTime(2023, 9, 3), new DateTime(2023, 9, 9)), (weeks[1].StartDate, weeks[1].EndDate));
             Assert.Equal(new DateTime(2024, 8, 31), weeks.Last().EndDate);
             Assert.Same(weeks[1], WeekPeriodsGenerator.GetWeekByDate(new DateTime(2023, 9, 9)));
+            Assert.Same(weeks[1], WeekPeriodsGenerator.GetWeekByDate(new DateTime(2023, 9, 9, 15, 30, 0)));
             var periods = new RootCollection { new ItemRoot { ID = "АП1", dt1 = new DateTime(2023, 9, 1), dt2 = new DateTime(2023, 9, 5) }, new ItemRoot { ID = "АП2", dt1 = new DateTime(2023, 9, 6), dt2 = new DateTime(2023, 12, 1) } };
             Assert.Equal("АП1", MonitoringModule.GetSemestrByDate(weeks[1], periods).ID);
             Assert.Equal("АП2", MonitoringModule.GetSemestrByDate(weeks[2], periods).ID);

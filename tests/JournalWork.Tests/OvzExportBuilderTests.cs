@@ -21,12 +21,13 @@ namespace JournalWork.Tests
                 {""user_name"":""А"",""class_unit"":{""name"":""9-А"",""class_level_id"":9},""home_based_profile"":true,""sex"":""Ж""}
             ]");
 
-            Assert.Equal(new[] { "А", "Б", "Я" }, rows.Select(r => r.Name));
+            Assert.Equal(new[] { "А", "В", "Б", "Я" }, rows.Select(r => r.Name));
             Assert.Equal("Ж", rows[0].Sex);
-            Assert.Equal("Надомник (ИОТ) • Класс НДО • Спецгруппа физкультуры", rows[1].Status);
-            Assert.Equal("4 (специальная)", rows[1].PhysGroup);
-            Assert.Equal("Надомник (ИОТ)", rows[2].Status);
-            Assert.Equal("2024-09-01 — ", rows[2].HomeBasedPeriods);
+            Assert.Equal(("Спецгруппа физкультуры", "4 (специальная)"), (rows[1].Status, rows[1].PhysGroup));
+            Assert.Equal("Надомник (ИОТ) • Класс НДО • Спецгруппа физкультуры", rows[2].Status);
+            Assert.Equal("4 (специальная)", rows[2].PhysGroup);
+            Assert.Equal("Надомник (ИОТ)", rows[3].Status);
+            Assert.Equal("2024-09-01 — ", rows[3].HomeBasedPeriods);
         }
 
         [Fact]

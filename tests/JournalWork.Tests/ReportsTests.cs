@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using JournalWork.Services.ZavuchReport;
 using Xunit;
@@ -39,6 +40,64 @@ namespace JournalWork.Tests
         }
 
         [Fact]
+        public void ZavuchDialog_OneFile_TellsOfAnEmptyReportAndOfAFailedSave()
+        {
+            var form = new FormSkin();
+            form.OpenArchive(TestArchive.Write(TestArchive.School()));
+            string dir = TestArchive.NewDir(), target = null;
+            var told = new List<string>();
+            var timer = new Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form open in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    // Under Mono the file and message dialogs are forms of their own.
+                    ComboBox name = open.Controls.OfType<ComboBox>().FirstOrDefault(c => c.Text.EndsWith(".docx"));
+                    string text = (string)open.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(open);
+                    if (name != null && name.Text != target)
+                    {
+                        name.Text = target;
+                        Button save = open.Controls.OfType<Button>().Single(b => b.Text == "Save");
+                        open.BeginInvoke((Action)save.PerformClick);   // its overwrite prompt must not block the timer
+                    }
+                    else if (text != null && open.Text != "Справка для завуча")
+                        open.Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();   // overwrite
+                    else if (text != null)
+                    {
+                        told.Add(text);
+                        open.Close();
+                    }
+                }
+            };
+            timer.Start();
+
+            // The default period АП3 has no lessons in the building, so the report is empty.
+            var dialog = new FormZavuchReport(form);
+            dialog.Show();
+            dialog.Controls.OfType<ComboBox>().ElementAt(1).SelectedItem = "Главный корпус";
+            target = Path.Combine(dir, "empty.docx");
+            dialog.Controls.OfType<Button>().First().PerformClick();
+            Assert.Equal(new[] { "Справка не сохранена: в 5 параллели в корпусе Главный корпус нет классов." }, told);
+            Assert.False(File.Exists(target));
+
+            // A file held open elsewhere cannot be written: the dialog says so and stays usable.
+            target = Path.Combine(dir, "held.docx");
+            using (new FileStream(target, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+            {
+                dialog = new FormZavuchReport(form);
+                dialog.Show();
+                dialog.Controls.OfType<ComboBox>().ElementAt(2).SelectedIndex = 0;   // the whole year
+                dialog.Controls.OfType<Button>().First().PerformClick();
+            }
+            timer.Dispose();
+            Assert.StartsWith("Ошибка при формировании справки:", told.Last());
+            Assert.True(dialog.Visible);
+            Assert.False(dialog.UseWaitCursor);
+            dialog.Close();
+            form.Dispose();
+        }
+
+        [Fact]
         public void PdfExport_WithoutAPdfPrinter_FallsBackToTheRasterPdf()
         {
             var report = new FastReport.Report();
@@ -70,17 +129,20 @@ namespace JournalWork.Tests
         [Fact]
         public void ZavuchReport_ClassesOfTheBuilding_HomeClassesApart_AndTheRemarks()
         {
-            var groups = new List<Group> { G(1, "7-А", "Алгебра"), G(2, "7-Б", "Алгебра"), G(3, "7-НДО", "Алгебра"), G(4, "7-А", "Физика") };
+            var groups = new List<Group> { G(1, "7-А", "Алгебра"), G(2, "7-Б", "Алгебра"), G(3, "7-НДО", "Алгебра"), G(4, "7-А", "Физика"), G(5, "7-А", "Алгебра", 5) };
             var lessons = new List<Lesson>
             {
                 new Lesson { Id = 10, GroupId = 1, BuildingName = "Главный корпус", TeacherName = "Иванова И. И.", IsoDateTime = new DateTime(2024, 9, 2) },
                 new Lesson { Id = 11, GroupId = 1, BuildingName = "Главный корпус", TeacherName = "Иванова И. И.", IsoDateTime = new DateTime(2024, 9, 3) },
+                new Lesson { Id = 12, GroupId = 5, BuildingName = "Главный корпус", TeacherName = "Иванова И. И.", IsoDateTime = new DateTime(2024, 9, 4) },
                 new Lesson { Id = 20, GroupId = 2, BuildingName = "Новый корпус", TeacherName = "Иванова И. И.", IsoDateTime = new DateTime(2024, 9, 2) },
                 new Lesson { Id = 30, GroupId = 3, BuildingName = "Главный корпус", TeacherName = "Иванова И. И.", IsoDateTime = new DateTime(2024, 9, 2) }
             };
             var controls = new List<ControlForm> { new ControlForm { Id = 5, Name = "Контрольная работа" }, new ControlForm { Id = 6, Name = "Устный ответ" } };
             var marks = Enumerable.Range(1, 7).Select(i => new Mark { ScheduleLessonId = 10, StudentProfileId = i, ControlFormId = 5, Date = new DateTime(2024, 9, 2) })
                 .Concat(Enumerable.Range(1, 8).Select(i => new Mark { ScheduleLessonId = 11, StudentProfileId = i, ControlFormId = 5, Date = new DateTime(2024, 9, 3) }))
+                // The whole subgroup of five is marked: no remark.
+                .Concat(Enumerable.Range(1, 5).Select(i => new Mark { ScheduleLessonId = 12, StudentProfileId = i, ControlFormId = 5, Date = new DateTime(2024, 9, 4) }))
                 .ToList();
             var events = new List<Event_>
             {
@@ -114,6 +176,12 @@ namespace JournalWork.Tests
                 null, null, null, new DateTime(2024, 9, 2), new DateTime(2024, 9, 3));
             Assert.Equal(new[] { "7-А", "7-Б" }, week.ClassUnits);
             Assert.Equal("Не выдано дом.задание 02.09.2024, 03.09.2024", week.Rows.First(r => r.SubjectName == "Алгебра").Remarks[0]);
+
+            // A building is matched by whole words: «Корпус 1» is not «Корпус 11».
+            groups.Add(G(6, "7-Г", "Алгебра"));
+            lessons.Add(new Lesson { Id = 60, GroupId = 6, BuildingName = "Корпус 11", IsoDateTime = new DateTime(2024, 9, 2) });
+            Assert.Empty(ZavuchReportBuilder.Build(7, "Корпус 1", events, semestr, homework, groups, new List<Tutor>(),
+                lessons, marks, controls, null, null).ClassUnits);
         }
 
         [Fact]
@@ -163,6 +231,7 @@ namespace JournalWork.Tests
         {
             Assert.True(PeriodPresence.IsTrimester("2 триместр", new DateTime(2024, 9, 1), new DateTime(2025, 1, 31)));
             Assert.False(PeriodPresence.IsTrimester("1 полугодие", new DateTime(2024, 9, 1), new DateTime(2024, 10, 1)));
+            Assert.False(PeriodPresence.IsTrimester("1 семестр", new DateTime(2024, 9, 1), new DateTime(2024, 10, 1)));
             Assert.True(PeriodPresence.IsTrimester("АП1", new DateTime(2024, 9, 1), new DateTime(2024, 11, 30)));
             Assert.False(PeriodPresence.IsTrimester("АП1", new DateTime(2024, 9, 1), new DateTime(2024, 12, 28)));
 

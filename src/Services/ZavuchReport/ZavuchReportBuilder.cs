@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace JournalWork.Services.ZavuchReport
 {
@@ -203,7 +204,7 @@ namespace JournalWork.Services.ZavuchReport
 
         /// <summary>
         /// Замечания «На контроле учителей» по важным работам: если отметки за работу получили
-        /// не менее 80% учеников класса — замечания нет; меньше —
+        /// не менее 80% учеников группы урока — замечания нет; меньше —
         /// «Не выставлены отметки в полном объёме за работу «{название}» {дата} (нет у {x} из {всего})».
         /// </summary>
         private static Dictionary<(string cu, string subj, string teacher), List<string>> BuildControlWorkIssues(
@@ -238,9 +239,9 @@ namespace JournalWork.Services.ZavuchReport
             foreach (System.Linq.IGrouping<string, Group> byClass in groups.GroupBy(g => g.ClassUnitName))
             {
                 if (string.IsNullOrEmpty(byClass.Key)) continue;
-                // The full class size is the maximum student count among the class's groups, so a
-                // subgroup lesson is measured against the largest group. Classes whose maximum is
-                // zero are left out of the map, and their lessons are skipped at the lookup below.
+                // The full class size is the maximum student count among the class's groups. Classes
+                // whose maximum is zero are left out of the map, and lessons of their groups that
+                // report no students are skipped at the lookup below.
                 int full = byClass.Max(g => g.StudentCount);
                 if (full > 0) classFull[byClass.Key] = full;
             }
@@ -276,14 +277,17 @@ namespace JournalWork.Services.ZavuchReport
                     .Distinct()
                     .Count();
 
-                if (!classFull.TryGetValue(cu, out int ourCount) || ourCount == 0) continue;
+                // The lesson's own group is the measure, so a subgroup lesson is checked against the
+                // subgroup; a group that reports no students falls back to the largest group of
+                // the class.
+                int ourCount = grp.StudentCount;
+                if (ourCount == 0 && !classFull.TryGetValue(cu, out ourCount)) continue;
 
-                // The class size comes from the largest group of the class. More distinct marked
-                // students than that yields zero or a negative count, and such a lesson gives no
-                // remark.
+                // More distinct marked students than that yields zero or a negative count, and
+                // such a lesson gives no remark.
                 int missing = ourCount - gotCount;
                 if (missing <= 0) continue;
-                // A remark appears only when fewer than 80% of the class got a mark. With a class
+                // A remark appears only when fewer than 80% of the group got a mark. With a group
                 // of 25, 19 marked students gives 76% and the remark "нет у 6 из 25". 20 marked
                 // students gives exactly 80%, so no remark is made.
                 if ((double)gotCount / ourCount >= 0.8) continue;
@@ -393,9 +397,11 @@ namespace JournalWork.Services.ZavuchReport
 
             string na = NormalizeBuilding(a);
             string nb = NormalizeBuilding(b);
-            // Точное совпадение или вхождение (поддержка "1", "Главное здание", "Гл.здание")
-            return na.IndexOf(nb, StringComparison.OrdinalIgnoreCase) >= 0
-                || nb.IndexOf(na, StringComparison.OrdinalIgnoreCase) >= 0;
+            // Точное совпадение или вхождение целыми словами (поддержка "1", "Главное здание",
+            // "Гл.здание"), чтобы корпус «1» не совпадал с корпусом «11».
+            bool ContainsWords(string x, string y) =>
+                Regex.IsMatch(x, @"(?<!\w)" + Regex.Escape(y) + @"(?!\w)", RegexOptions.IgnoreCase);
+            return ContainsWords(na, nb) || ContainsWords(nb, na);
         }
 
         private static List<string> BuildRemarks(
