@@ -12,29 +12,29 @@ namespace JournalWork
 		/// combo text other than "Класс" or "Учитель"), recomputes Value, Total and Percent per
 		/// group, rebinds the grid and closes the menu.
 		/// </summary>
-		private void toolStripComboBox2_SelectedIndexChanged(object sender, EventArgs e)
+		private void monitoringGroupBy_SelectedIndexChanged(object sender, EventArgs e)
 		{
-			// The category is found by the code stored in tabPage26.Tag; if no category matches,
-			// val is null and the next line throws.
-			MonitoringCategory val = MonitoringCategories.Categories.FirstOrDefault((MonitoringCategory c) => c.Code == (string)tabPage26.Tag);
-			IEnumerable<dynamic> list = val.metric.datail;
-			Tuple<string, string> tuple = val.GetColumnHeaders();
+			// The category is found by the code stored in tabMonitoring.Tag; if no category matches,
+			// category is null and the next line throws.
+			MonitoringCategory category = MonitoringCategories.Categories.FirstOrDefault((MonitoringCategory c) => c.Code == (string)tabMonitoring.Tag);
+			IEnumerable<dynamic> list = category.metric.detail;
+			Tuple<string, string> tuple = category.GetColumnHeaders();
 			object dataSource;
-			if (toolStripComboBox2.Text == "Класс")
+			if (monitoringGroupBy.Text == "Класс")
 			{
-				var source = list.GroupBy(pet => new
+				var byClass = list.GroupBy(x => new
 					{
-						Name = pet.Name,
-						ClassNum = pet.ClassNum,
-						Class_ = pet.Class_,
-						Tutor = pet.Tutor,
-						Subj = pet.Subj
+						Name = x.Name,
+						ClassNum = x.ClassNum,
+						Class_ = x.Class_,
+						Tutor = x.Tutor,
+						Subj = x.Subj
 					})
 					.Select(b =>
 					{
 						double value_ = b.Sum(m => (double)m.Value);
 						double total_ = b.Sum(m => (double)m.Total);
-						if (val.Code == "avg_mark")
+						if (category.Code == "avg_mark")
 						{
 							// For average mark the summed marks are averaged over the rows in the
 							// group and compared against a maximum of 5, e.g. 4.2 + 3.8 over 2
@@ -59,20 +59,20 @@ namespace JournalWork
 					})
 					.OrderBy(x => x.Tutor)
 					.ToList<object>();
-				dataSource = ToDataTableDynamic(source);
+				dataSource = ToDataTableDynamic(byClass);
 			}
-			else if (toolStripComboBox2.Text == "Учитель")
+			else if (monitoringGroupBy.Text == "Учитель")
 			{
-				var source2 = list.GroupBy(pet => new
+				var byTeacher = list.GroupBy(x => new
 					{
-						Name = pet.Name,
-						Tutor = pet.Tutor
+						Name = x.Name,
+						Tutor = x.Tutor
 					})
 					.Select(b =>
 					{
 						double value_ = b.Sum(m => (double)m.Value);
 						double total_ = b.Sum(m => (double)m.Total);
-						switch (val.Code)
+						switch (category.Code)
 						{
 						case "avg_mark":
 						{
@@ -82,32 +82,32 @@ namespace JournalWork
 						}
 						case "knowledge_quality":
 						{
-							List<dynamic> SubjIds = b.Select(x => x.Subj).Distinct().ToList();
+							List<dynamic> subjNames = b.Select(x => x.Subj).Distinct().ToList();
 							// Knowledge quality counts distinct students, not marks: a student
 							// with only 4s and 5s in the group's subjects counts once, out of all
 							// distinct students graded in those subjects.
-							value_ = dsSpisok.Where((Spisok m) => m.Name == b.Key.Name && m.Tutor == b.Key.Tutor && SubjIds.Contains(m.Subj)).GroupBy(pet => new
+							value_ = dsSpisok.Where((Spisok m) => m.Name == b.Key.Name && m.Tutor == b.Key.Tutor && subjNames.Contains(m.Subj)).GroupBy(x => new
 							{
-								Student = pet.Student
+								Student = x.Student
 							}).Count(g => g.All(m => m.ball == 4 || m.ball == 5));
-							total_ = dsSpisok.Where((Spisok m) => m.Name == b.Key.Name && m.Tutor == b.Key.Tutor && b.Select(x => x.Subj).ToList().Contains(m.Subj)).GroupBy(pet => new
+							total_ = dsSpisok.Where((Spisok m) => m.Name == b.Key.Name && m.Tutor == b.Key.Tutor && subjNames.Contains(m.Subj)).GroupBy(x => new
 							{
-								Student = pet.Student
+								Student = x.Student
 							}).Count();
 							break;
 						}
 						case "system_fail":
 						{
-							List<dynamic> SubjIds = b.Select(x => x.Subj).Distinct().ToList();
+							List<dynamic> subjNames = b.Select(x => x.Subj).Distinct().ToList();
 							// Unlike the total, the failure count is not limited to the group's
 							// subjects; only classes from 5 up are counted on both sides.
-							value_ = dsSemestr.Where((Semestr_ m) => m.kod == 11 && m.ClassNum >= 5 && m.Name == b.Key.Name && m.Tutor == b.Key.Tutor).GroupBy(pet => new
+							value_ = dsSemestr.Where((Semestr_ m) => m.kod == SemestrPIAS.KodManyTwos && m.ClassNum >= 5 && m.Name == b.Key.Name && m.Tutor == b.Key.Tutor).GroupBy(x => new
 							{
-								Student = pet.Student
+								Student = x.Student
 							}).Count();
-							total_ = dsSemestr.Where((Semestr_ m) => m.Name == b.Key.Name && m.ClassNum >= 5 && m.Tutor == b.Key.Tutor && SubjIds.Contains(m.Subj)).GroupBy(pet => new
+							total_ = dsSemestr.Where((Semestr_ m) => m.Name == b.Key.Name && m.ClassNum >= 5 && m.Tutor == b.Key.Tutor && subjNames.Contains(m.Subj)).GroupBy(x => new
 							{
-								Student = pet.Student
+								Student = x.Student
 							}).Count();
 							break;
 						}
@@ -118,9 +118,9 @@ namespace JournalWork
 							// SelectedIndex must be a valid index into WeekPeriodsGenerator.weeks
 							// or this throws.
 							var p = dsLesson.Where((Lesson m) => m.IsoDateTime >= weekPeriod.StartDate && m.IsoDateTime <= weekPeriod.EndDate && m.TeacherName == b.Key.Tutor)
-								.GroupBy(pet => new
+								.GroupBy(x => new
 								{
-									TeacherName = pet.TeacherName
+									TeacherName = x.TeacherName
 								})
 								.Select(m =>
 								{
@@ -129,15 +129,13 @@ namespace JournalWork
 									// Total is the number of distinct non-deleted students
 									// belonging to any group taught in that week's lessons; groups
 									// with null StudentIds are skipped.
-									int num = dsStudents.Where((Students x) => !x.Deleted && dsGroup.Where((Group g) => groupIds.Contains(g.Id)).Any((Group g) => g.StudentIds != null && g.StudentIds.Contains(x.Id))).Select((Students x) => x.Id).Distinct().Count();
-									total_ = num;
+									total_ = dsStudents.Where((Students x) => !x.Deleted && dsGroup.Where((Group g) => groupIds.Contains(g.Id)).Any((Group g) => g.StudentIds != null && g.StudentIds.Contains(x.Id))).Select((Students x) => x.Id).Distinct().Count();
 									// Value is the number of distinct students with at least one
 									// attendance record of reason 3 on those lessons.
-									int num2 = dsAttendance.Where((Attendance sl) => lessonIds.Contains(sl.ScheduleLessonId) && sl.AbsenceReasonId == 3).GroupBy(pet => new
+									value_ = dsAttendance.Where((Attendance sl) => lessonIds.Contains(sl.ScheduleLessonId) && sl.AbsenceReasonId == 3).GroupBy(x => new
 									{
-										StudentProfileId = pet.StudentProfileId
+										StudentProfileId = x.StudentProfileId
 									}).Count();
-									value_ = num2;
 									return new
 									{
 										Value = value_,
@@ -164,19 +162,19 @@ namespace JournalWork
 					})
 					.OrderBy(x => x.Tutor)
 					.ToList<object>();
-				dataSource = ToDataTableDynamic(source2);
+				dataSource = ToDataTableDynamic(byTeacher);
 			}
 			else
 			{
-				var source3 = list.GroupBy(pet => new
+				var bySchool = list.GroupBy(x => new
 					{
-						Name = pet.Name
+						Name = x.Name
 					})
 					.Select(b =>
 					{
 						double value_ = b.Sum(m => (double)m.Value);
 						double total_ = b.Sum(m => (double)m.Total);
-						switch (val.Code)
+						switch (category.Code)
 						{
 						case "avg_mark":
 						{
@@ -186,27 +184,27 @@ namespace JournalWork
 						}
 						case "knowledge_quality":
 						{
-							List<dynamic> SubjIds = b.Select(x => x.Subj).Distinct().ToList();
-							value_ = dsSpisok.Where((Spisok m) => m.Name == b.Key.Name && SubjIds.Contains(m.Subj)).GroupBy(pet => new
+							List<dynamic> subjNames = b.Select(x => x.Subj).Distinct().ToList();
+							value_ = dsSpisok.Where((Spisok m) => m.Name == b.Key.Name && subjNames.Contains(m.Subj)).GroupBy(x => new
 							{
-								Student = pet.Student
+								Student = x.Student
 							}).Count(g => g.All(m => m.ball == 4 || m.ball == 5));
-							total_ = dsSpisok.Where((Spisok m) => m.Name == b.Key.Name && SubjIds.Contains(m.Subj)).GroupBy(pet => new
+							total_ = dsSpisok.Where((Spisok m) => m.Name == b.Key.Name && subjNames.Contains(m.Subj)).GroupBy(x => new
 							{
-								Student = pet.Student
+								Student = x.Student
 							}).Count();
 							break;
 						}
 						case "system_fail":
 						{
-							List<dynamic> SubjIds = b.Select(x => x.Subj).Distinct().ToList();
-							value_ = dsSemestr.Where((Semestr_ m) => m.kod == 11 && m.ClassNum >= 5 && m.Name == b.Key.Name).GroupBy(pet => new
+							List<dynamic> subjNames = b.Select(x => x.Subj).Distinct().ToList();
+							value_ = dsSemestr.Where((Semestr_ m) => m.kod == SemestrPIAS.KodManyTwos && m.ClassNum >= 5 && m.Name == b.Key.Name).GroupBy(x => new
 							{
-								Student = pet.Student
+								Student = x.Student
 							}).Count();
-							total_ = dsSemestr.Where((Semestr_ m) => m.Name == b.Key.Name && m.ClassNum >= 5 && SubjIds.Contains(m.Subj)).GroupBy(pet => new
+							total_ = dsSemestr.Where((Semestr_ m) => m.Name == b.Key.Name && m.ClassNum >= 5 && subjNames.Contains(m.Subj)).GroupBy(x => new
 							{
-								Student = pet.Student
+								Student = x.Student
 							}).Count();
 							break;
 						}
@@ -215,15 +213,15 @@ namespace JournalWork
 							WeekPeriod weekPeriod = WeekPeriodsGenerator.weeks[monitorWeek.SelectedIndex];
 							// At school level the week's lessons are not filtered by teacher or by
 							// the group key.
-							List<Lesson> list2 = dsLesson.Where((Lesson m) => m.IsoDateTime >= weekPeriod.StartDate && m.IsoDateTime <= weekPeriod.EndDate).ToList();
-							List<long> lessonIds = (from x in list2
+							List<Lesson> weekLessons = dsLesson.Where((Lesson m) => m.IsoDateTime >= weekPeriod.StartDate && m.IsoDateTime <= weekPeriod.EndDate).ToList();
+							List<long> lessonIds = (from x in weekLessons
 								select x.Id).ToList();
-							List<long> groupIds = (from x in list2
+							List<long> groupIds = (from x in weekLessons
 								select x.GroupId).Distinct().ToList();
 							total_ = dsStudents.Where((Students m) => !m.Deleted && dsGroup.Where((Group g) => groupIds.Contains(g.Id)).Any((Group g) => g.StudentIds != null && g.StudentIds.Contains(m.Id))).Select((Students x) => x.Id).Distinct().Count();
-							value_ = dsAttendance.Where((Attendance sl) => lessonIds.Contains(sl.ScheduleLessonId) && sl.AbsenceReasonId == 3).GroupBy(pet => new
+							value_ = dsAttendance.Where((Attendance sl) => lessonIds.Contains(sl.ScheduleLessonId) && sl.AbsenceReasonId == 3).GroupBy(x => new
 							{
-								StudentProfileId = pet.StudentProfileId
+								StudentProfileId = x.StudentProfileId
 							}).Count();
 							break;
 						}
@@ -238,7 +236,7 @@ namespace JournalWork
 						};
 					})
 					.ToList<object>();
-				dataSource = ToDataTableDynamic(source3);
+				dataSource = ToDataTableDynamic(bySchool);
 			}
 			monitoringDataGridView.Columns.Clear();
 			monitoringDataGridView.CleanFilter();
@@ -247,7 +245,7 @@ namespace JournalWork
 			monitoringDataGridView.DataSource = dataSource;
 			// Headers are applied after binding because the columns only exist once the data
 			// source is set.
-			monitoringFillHeader(tuple, val);
+			monitoringFillHeader(tuple, category);
 			monitoringDataGridView.CleanFilter();
 			monitoringDataGridView.Refresh();
 			ToolStripComboBox comboBox = sender as ToolStripComboBox;

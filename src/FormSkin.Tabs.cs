@@ -75,16 +75,16 @@ namespace JournalWork
             ShowMonitoringDetails();
         }
 
-        /// <summary>Детализация выбранного показателя; его код хранится в tabPage26.Tag.</summary>
+        /// <summary>Детализация выбранного показателя; его код хранится в tabMonitoring.Tag.</summary>
         private void ShowMonitoringDetails()
         {
             int row = monitoringCategoriesGrid.CurrentRow?.Index ?? -1;
             if (row < 0 || row >= MonitoringCategories.Categories.Count)
                 return;
             MonitoringCategory category = MonitoringCategories.Categories[row];
-            tabPage26.Tag = category.Code;
+            tabMonitoring.Tag = category.Code;
             monitoringDataGridView.Columns.Clear();
-            monitoringDataGridView.DataSource = ToDataTableDynamic(category.metric.datail ?? new List<dynamic>());
+            monitoringDataGridView.DataSource = ToDataTableDynamic(category.metric.detail ?? new List<dynamic>());
             monitoringFillHeader(category.GetColumnHeaders(), category);
         }
 

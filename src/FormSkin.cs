@@ -56,11 +56,11 @@ namespace JournalWork
         private TabPage tabFaults;
         private DataGridView faultsGrid;
         private TabControl tabMain;
-        private TabPage tabPage26;
+        private TabPage tabMonitoring;
         private ComboBox monitorWeek;
         private AdvancedDataGridView monitoringDataGridView;
         private ContextMenuStrip monitoringMenu;
-        private ToolStripComboBox toolStripComboBox2;
+        private ToolStripComboBox monitoringGroupBy;
         private Label lStatus;
         private DataGridView monitoringCategoriesGrid;
         private ProgressBar monitoringProgress;
@@ -259,11 +259,11 @@ namespace JournalWork
             tabFaults = new TabPage("Ошибки журнала");
             faultsGrid = new DataGridView();
             tabMain = new TabControl();
-            tabPage26 = new TabPage("Мониторинг");
+            tabMonitoring = new TabPage("Мониторинг");
             monitorWeek = new ComboBox();
             monitoringDataGridView = new AdvancedDataGridView();
             monitoringMenu = new ContextMenuStrip();
-            toolStripComboBox2 = new ToolStripComboBox();
+            monitoringGroupBy = new ToolStripComboBox();
             lStatus = new Label();
             monitoringCategoriesGrid = new DataGridView();
             monitoringProgress = new ProgressBar();
@@ -288,21 +288,21 @@ namespace JournalWork
             menuMain.Items.Add(menuReports);
             menuMain.Dock = DockStyle.Top;
             //
-            // tabPage26 (мониторинг)
+            // tabMonitoring (мониторинг)
             //
             monitorWeek.Name = "monitorWeek";
             monitorWeek.DropDownStyle = ComboBoxStyle.DropDownList;
             monitorWeek.Location = new Point(8, 8);
             monitorWeek.Size = new Size(320, 24);
-            toolStripComboBox2.DropDownStyle = ComboBoxStyle.DropDownList;
-            toolStripComboBox2.Items.AddRange(new object[] { "Класс", "Учитель", "Школа" });
+            monitoringGroupBy.DropDownStyle = ComboBoxStyle.DropDownList;
+            monitoringGroupBy.Items.AddRange(new object[] { "Класс", "Учитель", "Школа" });
             monitorWeek.SelectedIndexChanged += monitorWeek_SelectedIndexChanged;
             monitoringProgress.Location = new Point(340, 8);
             monitoringProgress.Size = new Size(200, 22);
-            toolStripComboBox2.SelectedIndexChanged += toolStripComboBox2_SelectedIndexChanged;
-            monitoringMenu.Items.Add(toolStripComboBox2);
+            monitoringGroupBy.SelectedIndexChanged += monitoringGroupBy_SelectedIndexChanged;
+            monitoringMenu.Items.Add(monitoringGroupBy);
             // Перегруппировка детализации — только когда у выбранного показателя есть её строки.
-            monitoringMenu.Opening += (s, e) => e.Cancel = !(MonitoringCategories.Categories.FirstOrDefault(c => c.Code == (string)tabPage26.Tag)?.metric.datail?.Count > 0);
+            monitoringMenu.Opening += (s, e) => e.Cancel = !(MonitoringCategories.Categories.FirstOrDefault(c => c.Code == (string)tabMonitoring.Tag)?.metric.detail?.Count > 0);
             monitoringCategoriesGrid.Name = "monitoringCategoriesGrid";
             monitoringCategoriesGrid.Location = new Point(8, 40);
             // Все показатели видны без прокрутки.
@@ -326,14 +326,14 @@ namespace JournalWork
             // Столбцы появляются при привязке; подписи ставятся и тогда.
             monitoringDataGridView.DataBindingComplete += (s, e) =>
             {
-                MonitoringCategory c = MonitoringCategories.Categories.FirstOrDefault(x => x.Code == (string)tabPage26.Tag);
+                MonitoringCategory c = MonitoringCategories.Categories.FirstOrDefault(x => x.Code == (string)tabMonitoring.Tag);
                 if (c != null)
                     monitoringFillHeader(c.GetColumnHeaders(), c);
             };
-            tabPage26.Controls.Add(monitorWeek);
-            tabPage26.Controls.Add(monitoringProgress);
-            tabPage26.Controls.Add(monitoringCategoriesGrid);
-            tabPage26.Controls.Add(monitoringDataGridView);
+            tabMonitoring.Controls.Add(monitorWeek);
+            tabMonitoring.Controls.Add(monitoringProgress);
+            tabMonitoring.Controls.Add(monitoringCategoriesGrid);
+            tabMonitoring.Controls.Add(monitoringDataGridView);
             //
             // tabFaults (ошибки журнала)
             //
@@ -344,7 +344,7 @@ namespace JournalWork
             faultsGrid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.AllCells;
             tabFaults.Controls.Add(faultsGrid);
             tabMain.TabPages.Add(tabFaults);
-            tabMain.TabPages.Add(tabPage26);
+            tabMain.TabPages.Add(tabMonitoring);
             //
             // tabCurriculum (учебный план)
             //

@@ -98,7 +98,7 @@ namespace JournalWork
                 return $"{Calculate:N2} %";
             }
         }
-        public List<dynamic> datail { get; set; }
+        public List<dynamic> detail { get; set; }
 
         /// <summary>
         /// Fields are set directly, so no change events fire and a negative value is not clamped.

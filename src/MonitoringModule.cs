@@ -39,7 +39,7 @@ namespace JournalWork
         {
             // Details from the previous run are dropped first, so a category whose calculation
             // returns early shows no stale rows.
-            MonitoringCategories.Categories.ForEach(sl => sl.metric.datail = null);
+            MonitoringCategories.Categories.ForEach(sl => sl.metric.detail = null);
             // Every weekly calculation reads this list, so it must be rebuilt before them. Both
             // week bounds are inclusive. Calling a weekly method on its own uses whatever week was
             // loaded last.
@@ -49,9 +49,9 @@ namespace JournalWork
             onProgress?.Invoke(8);
             CalculateSystemFail(period, semestr,semestrErrors);
             onProgress?.Invoke(16);
-            CalculatSystemAbsence(week,period);
+            CalculateSystemAbsence(week,period);
             onProgress?.Invoke(24);
-            CalculateScheduleFil(week);
+            CalculateScheduleFill(week);
             onProgress?.Invoke(32);
             CalculateLessonPlan(week);
             onProgress?.Invoke(40);
@@ -59,7 +59,7 @@ namespace JournalWork
             onProgress?.Invoke(48);
             CalculateMarksTimely(week);
             onProgress?.Invoke(56);
-            CalculatAttendance(week);
+            CalculateAttendance(week);
             onProgress?.Invoke(64);
             CalculateHwTimely(week);
             onProgress?.Invoke(72);
@@ -77,8 +77,8 @@ namespace JournalWork
         public static void CalculateAchievement(ItemRoot period, List<Spisok> spisok)
         {
             // F1_1.2.Процент учащихся, обучающихся на «4» и «5» по результатам итоговой аттестации (качество знаний) 
-            var pet = MonitoringCategories.Categories.FirstOrDefault(c => c.Code == "achievement");
-            if (pet == null) return;
+            var category = MonitoringCategories.Categories.FirstOrDefault(c => c.Code == "achievement");
+            if (category == null) return;
 
             // The subject match is a substring test on the lowercased Subj. The set's own comparer
             // plays no part, so entries in subjects must stay lowercase. A longer name that
@@ -89,7 +89,7 @@ namespace JournalWork
             // Знаменатель: (2) + (3) + (4) + (5) (q42)
             int t = query.Sum(m => m.n2 + m.n3 + m.n4 + m.n5);
 
-            pet.metric.datail = query.GroupBy(pet => new { pet.Name, pet.Tutor,pet.Subj, pet.ClassNum, pet.Class_ }).Select(b =>
+            category.metric.detail = query.GroupBy(x => new { x.Name, x.Tutor,x.Subj, x.ClassNum, x.Class_ }).Select(b =>
             {
                 int q44 = b.Sum(m => m.n4 + m.n5);
                 int q42 = b.Sum(m => m.n2 + m.n3 + m.n4 + m.n5);
@@ -103,25 +103,25 @@ namespace JournalWork
                         .ThenBy(x => x.Class_)
                         .ToList<object>();
             // The overall figures sum the same filtered rows as the details.
-            pet.metric.Total = t;
-            pet.metric.Value = v;
+            category.metric.Total = t;
+            category.metric.Value = v;
         }
         // F1_1.1.Процент учащихся, имеющих неудовлетворительные результаты по итоговым аттестациям
         public static void CalculateSystemFail(ItemRoot period, List<Spisok> spisok, List<Semestr_> errors)
         {
-            var pet = MonitoringCategories.Categories.FirstOrDefault(c => c.Code == "system_fail");
-            if (pet == null) return;
+            var category = MonitoringCategories.Categories.FirstOrDefault(c => c.Code == "system_fail");
+            if (category == null) return;
             // Only classes from level 5 upward are counted here, unlike the achievement metric.
-            var querys = spisok.Where(m => m.Name == period.ID && m.ClassNum >= 5 && subjects.Any(f => m.Subj.ToLower().Contains(f))).ToList();
+            var query = spisok.Where(m => m.Name == period.ID && m.ClassNum >= 5 && subjects.Any(f => m.Subj.ToLower().Contains(f))).ToList();
 
-            pet.metric.datail = querys.GroupBy(pet => new { pet.Name, pet.Tutor,pet.Subj, pet.ClassNum ,pet.Class_})
+            category.metric.detail = query.GroupBy(x => new { x.Name, x.Tutor,x.Subj, x.ClassNum ,x.Class_})
                         .Select(b =>
                         {
                             // Числитель: учащиеся с неудовлетворительными результатами
-                            int q44 = errors.Where(m => m.kod == 11 && m.Name == period.ID && m.Tutor == b.Key.Tutor && m.Subj == b.Key.Subj && m.Class_ == b.Key.Class_).GroupBy(pet => new { pet.Student}).Count();
+                            int q44 = errors.Where(m => m.kod == KodManyTwos && m.Name == period.ID && m.Tutor == b.Key.Tutor && m.Subj == b.Key.Subj && m.Class_ == b.Key.Class_).GroupBy(x => new { x.Student}).Count();
                             // Знаменатель: все учащиеся группы
                             
-                                int q40 = b.GroupBy(pet => new { pet.Student}).Count();
+                                int q40 = b.GroupBy(x => new { x.Student}).Count();
                             
                            
                             double r = q40 == 0 ? 0 : q44 <= q40 ? Math.Round(((double)q44 / q40 * 100), 2) : 100;
@@ -134,8 +134,8 @@ namespace JournalWork
                         .ToList<object>();
             // Totals are sums over rows, so a student is counted once per teacher, subject and
             // class row.
-            pet.metric.Total = pet.metric.datail.Sum(sl => sl.Total);
-            pet.metric.Value = pet.metric.datail.Sum(sl => sl.Value);
+            category.metric.Total = category.metric.detail.Sum(sl => sl.Total);
+            category.metric.Value = category.metric.detail.Sum(sl => sl.Value);
         }
 
       
@@ -145,10 +145,10 @@ namespace JournalWork
         //F2_2.Своевременность и качество заполнения учителем классного журнала(посещаемость):
 
 
-        public static void CalculatSystemAbsence(WeekPeriod week, ItemRoot period)
+        public static void CalculateSystemAbsence(WeekPeriod week, ItemRoot period)
         {
-            MonitoringCategory pet = MonitoringCategories.Categories.FirstOrDefault(c => c.Code == "system_absence");
-            if (pet == null) return;
+            MonitoringCategory category = MonitoringCategories.Categories.FirstOrDefault(c => c.Code == "system_absence");
+            if (category == null) return;
 
             // 1. Получаем детализированные данные по учителям и группам
             List<object> detailsList = lessons_week
@@ -170,7 +170,7 @@ namespace JournalWork
                // Считаем учащихся, отсутствовавших по неуважительной причине
                int q24 = attendances
                    .Where(sl => lessonIds.Contains(sl.ScheduleLessonId) && sl.AbsenceReasonId == 3)
-                   .GroupBy(pet => new { pet.StudentProfileId })
+                   .GroupBy(x => new { x.StudentProfileId })
                    .Count();
 
                double percentage = totalStudents == 0 ? 0 : q24 <= totalStudents ? Math.Round(((double)q24 / totalStudents * 100), 2) : 100;
@@ -209,26 +209,26 @@ namespace JournalWork
             // Distinct students with reason id 3 across all lessons of the week.
             int q24 = attendances
                 .Where(sl => lessonIds_.Contains(sl.ScheduleLessonId) && sl.AbsenceReasonId == 3)
-                .GroupBy(pet => new { pet.StudentProfileId })
+                .GroupBy(x => new { x.StudentProfileId })
                 .Count();
 
-            pet.metric.datail = detailsList;
-            pet.metric.Total = q15;
-            pet.metric.Value = q24;
+            category.metric.detail = detailsList;
+            category.metric.Total = q15;
+            category.metric.Value = q24;
         }
 
         // 1.3.5. Процент полноты заполнения календарно-тематического планирования
 
-        public static void CalculateScheduleFil(WeekPeriod week)
+        public static void CalculateScheduleFill(WeekPeriod week)
         {
-            MonitoringCategory pet = MonitoringCategories.Categories.FirstOrDefault(c => c.Code == "schedule_fill");
-            if (pet == null) return;
+            MonitoringCategory category = MonitoringCategories.Categories.FirstOrDefault(c => c.Code == "schedule_fill");
+            if (category == null) return;
 
 
             // Rows are per class (level and unit name) over all groups, including classes without
             // lessons this week, which show 0 of 8.
             List<object> detailsList = groups
-                .GroupBy(pet => new { pet.ClassLevelId, pet.ClassUnitName })
+                .GroupBy(x => new { x.ClassLevelId, x.ClassUnitName })
                 .Select(b =>
                 {
                     var groupSet = new HashSet<long>(b.Select(x => x.Id));
@@ -255,11 +255,11 @@ namespace JournalWork
                 }).
                 OrderBy(x => x.ClassNum).
                 ThenBy(x => x.Class_)
-                .ToList<object>(); ;
-            pet.metric.datail = detailsList;
+                .ToList<object>();
+            category.metric.detail = detailsList;
             // The total includes the floor of 8 for every class with fewer lessons.
-            pet.metric.Total = pet.metric.datail.Sum(b => b.Total);
-            pet.metric.Value = pet.metric.datail.Sum(b => b.Value);
+            category.metric.Total = category.metric.detail.Sum(b => b.Total);
+            category.metric.Value = category.metric.detail.Sum(b => b.Value);
         }
 
         //2.2.1. Наличие календарно-тематического планирования Менее 95% всех учебных предметов	1 балл
@@ -269,16 +269,16 @@ namespace JournalWork
         public static void CalculateLessonPlan(WeekPeriod week)
         {
 
-            var pet = MonitoringCategories.Categories.FirstOrDefault(c => c.Code == "lesson_plan");
-            if (pet == null) return;
+            var category = MonitoringCategories.Categories.FirstOrDefault(c => c.Code == "lesson_plan");
+            if (category == null) return;
             var query = events.Where(b => b.dt >= week.StartDate && b.dt <= week.EndDate
               && b.kod == 82
             ).ToList();
 
 
 
-            pet.metric.datail = lessons_week
-                 .GroupBy(pet => new { pet.GroupId, pet.TeacherName })
+            category.metric.detail = lessons_week
+                 .GroupBy(x => new { x.GroupId, x.TeacherName })
                  .Select(b =>
                  {
                      // First() requires every GroupId in lessons_week to exist in groups.
@@ -314,12 +314,12 @@ namespace JournalWork
                  .OrderBy(x => x.Tutor)
                 .ThenBy(x => x.ClassNum)
                 .ThenBy(x => x.Class_)
-                .ToList<object>(); ;
+                .ToList<object>();
 
             // The overall figures use all lessons of the week and all kod 82 events of the week,
             // including events that match no row.
-            pet.metric.Total = lessons_week.Count;
-            pet.metric.Value = lessons_week.Count - query.Count();
+            category.metric.Total = lessons_week.Count;
+            category.metric.Value = lessons_week.Count - query.Count();
         }
 
         //2.2.2. Своевременность заполнение электронного журнала ≥ 95% всех уроков	1 балл
@@ -328,13 +328,13 @@ namespace JournalWork
 
         public static void CalculateEJournal(WeekPeriod week)
         {
-            var pet = MonitoringCategories.Categories.FirstOrDefault(c => c.Code == "e_journal");
-            if (pet == null) return;
+            var category = MonitoringCategories.Categories.FirstOrDefault(c => c.Code == "e_journal");
+            if (category == null) return;
             var query = events.Where(b => b.dt >= week.StartDate && b.dt <= week.EndDate
               && b.kod == 3
             ).ToList();
-            pet.metric.datail = lessons_week
-                 .GroupBy(pet => new { pet.TeacherName, pet.GroupId })
+            category.metric.detail = lessons_week
+                 .GroupBy(x => new { x.TeacherName, x.GroupId })
                  .Select(b =>
                  {
                      var gr = groups.Where(m => m.Id == b.Key.GroupId).First();
@@ -365,24 +365,24 @@ namespace JournalWork
                  .OrderBy(x => x.Tutor)
                 .ThenBy(x => x.ClassNum)
                 .ThenBy(x => x.Class_)
-                .ToList<object>(); ;
+                .ToList<object>();
             // The overall figures take every kod 3 event of the week, not only those matched to a
             // row.
-            pet.metric.Total = lessons_week.Count;
-            pet.metric.Value = lessons_week.Count - query.Count();
+            category.metric.Total = lessons_week.Count;
+            category.metric.Value = lessons_week.Count - query.Count();
         }
 
         // 2.2.3. Своевременность и качество выставленных учителем оценок 
 
         public static void CalculateMarksTimely(WeekPeriod week)
         {
-            var pet = MonitoringCategories.Categories.FirstOrDefault(c => c.Code == "marks_timely");
-            if (pet == null) return;
+            var category = MonitoringCategories.Categories.FirstOrDefault(c => c.Code == "marks_timely");
+            if (category == null) return;
             var query = events.Where(b => b.dt >= week.StartDate && b.dt <= week.EndDate
                && b.kod == 88
             ).ToList();
-            pet.metric.datail = lessons_week
-                 .GroupBy(pet => new { pet.TeacherName, pet.GroupId })
+            category.metric.detail = lessons_week
+                 .GroupBy(x => new { x.TeacherName, x.GroupId })
                  .Select(b =>
                  {
                      var gr = groups.Where(m => m.Id == b.Key.GroupId).First();
@@ -390,9 +390,8 @@ namespace JournalWork
 
                      // The base here is the number of marks on the row's lessons, not the number
                      // of lessons. Rows with no marks are dropped before sorting.
-                     int q135 = marks.Where(m => lessonIds.Contains(m.ScheduleLessonId))
-                     .ToList().Count;
-                     int q136 = (q135) - query
+                     int q135 = marks.Count(m => lessonIds.Contains(m.ScheduleLessonId));
+                     int q136 = q135 - query
                         .Where(sl => sl.dt >= week.StartDate && sl.dt <= week.EndDate
                               && sl.kod == 88
                               && sl.Subj == gr.SubjectName
@@ -418,21 +417,21 @@ namespace JournalWork
                  .OrderBy(x => x.Tutor)
                 .ThenBy(x => x.ClassNum)
                 .ThenBy(x => x.Class_)
-                .ToList<object>(); ;
+                .ToList<object>();
             // Because rows without marks are dropped, the totals cover only rows that had marks.
-            pet.metric.Total = pet.metric.datail.Sum(sl => sl.Total);
-            pet.metric.Value = pet.metric.datail.Sum(sl => sl.Value);
+            category.metric.Total = category.metric.detail.Sum(sl => sl.Total);
+            category.metric.Value = category.metric.detail.Sum(sl => sl.Value);
         }
 
         // 2.2.4. Своевременность и качество заполнения учителем классного журнала(посещаемость) 
 
-        public static void CalculatAttendance(WeekPeriod week)
+        public static void CalculateAttendance(WeekPeriod week)
         {
-            var pet = MonitoringCategories.Categories.FirstOrDefault(c => c.Code == "attendance");
-            if (pet == null) return;
+            var category = MonitoringCategories.Categories.FirstOrDefault(c => c.Code == "attendance");
+            if (category == null) return;
 
             List<object> details = lessons_week
-                 .GroupBy(pet => new { GroupId = pet.GroupId, TeacherName = pet.TeacherName })
+                 .GroupBy(x => new { GroupId = x.GroupId, TeacherName = x.TeacherName })
                  .Select(b =>
                  {
                      // Получаем учеников соответствующих группы
@@ -475,9 +474,9 @@ namespace JournalWork
                 .ThenBy(x => x.ClassNum)
                 .ThenBy(x => x.Class_)
                 .ToList<object>();
-            pet.metric.datail = details;
-            pet.metric.Total = pet.metric.datail.Sum(sl => sl.Total);
-            pet.metric.Value = pet.metric.datail.Sum(sl => sl.Value);
+            category.metric.detail = details;
+            category.metric.Total = category.metric.detail.Sum(sl => sl.Total);
+            category.metric.Value = category.metric.detail.Sum(sl => sl.Value);
         }
 
         //2.2.5. Своевременность и качество заполнение заполнения домашнего задания
@@ -486,20 +485,20 @@ namespace JournalWork
 
         public static void CalculateHwTimely(WeekPeriod week)
         {
-            var pet = MonitoringCategories.Categories.FirstOrDefault(c => c.Code == "hw_timely");
-            if (pet == null) return;
+            var category = MonitoringCategories.Categories.FirstOrDefault(c => c.Code == "hw_timely");
+            if (category == null) return;
             var query = events.Where(b => b.dt >= week.StartDate && b.dt <= week.EndDate
                && b.kod == 84
             ).ToList();
-            pet.metric.datail = lessons_week
-                 .GroupBy(pet => new { pet.TeacherName, pet.GroupId })
+            category.metric.detail = lessons_week
+                 .GroupBy(x => new { x.TeacherName, x.GroupId })
                  .Select(b =>
                  {
                      var gr = groups.Where(m => m.Id == b.Key.GroupId).First();
                      // The base is the number of lessons in the row, so each kod 84 event removes
                      // one lesson.
-                     int q135 = b.Select(x => x.Id).ToList().Count;
-                     int q136 = (q135) - query
+                     int q135 = b.Count();
+                     int q136 = q135 - query
                         .Where(sl => sl.dt >= week.StartDate && sl.dt <= week.EndDate
                               && sl.kod == 84
                               && sl.Subj == gr.SubjectName
@@ -525,18 +524,18 @@ namespace JournalWork
                  .OrderBy(x => x.Tutor)
                 .ThenBy(x => x.ClassNum)
                 .ThenBy(x => x.Class_)
-                .ToList<object>(); ;
+                .ToList<object>();
             // The overall figures use all lessons and all kod 84 events of the week.
-            pet.metric.Total = lessons_week.Count;
-            pet.metric.Value = lessons_week.Count - query.Count();
+            category.metric.Total = lessons_week.Count;
+            category.metric.Value = lessons_week.Count - query.Count();
         }
 
         //1.3.3. Средняя оценка учащихся по предмету на урочной части 
 
         public static void CalculateAvgMark(ItemRoot period)
         {
-            MonitoringCategory pet = MonitoringCategories.Categories.FirstOrDefault(c => c.Code == "avg_mark");
-            if (pet == null) return;
+            MonitoringCategory category = MonitoringCategories.Categories.FirstOrDefault(c => c.Code == "avg_mark");
+            if (category == null) return;
 
             // Получаем данные для урочной части
             List<Spisok> uroki = semestr.
@@ -544,17 +543,16 @@ namespace JournalWork
             && subjects.Any(f => m.Subj.ToLower().Contains(f))
             && m.avg > 0 ).ToList();
 
-            pet.metric.datail = uroki
-                .GroupBy(pet => new { pet.Name, pet.Tutor, pet.Subj, pet.ClassNum, pet.Class_ })
+            category.metric.detail = uroki
+                .GroupBy(x => new { x.Name, x.Tutor, x.Subj, x.ClassNum, x.Class_ })
                     .Select(b =>
                     {
                         // 5 is the top mark, so the percentage is the average over 5. An average
                         // of 4.2 gives 84.0.
                         double q43 = 5;
-                        int q42 = b.Sum(m => m.n2 + m.n3 + m.n4 + m.n5);
                         // Средний балл по группе
                         double q44 = b.Sum(m => m.avg) / b.Count();
-                        double r = q43 == 0 ? 0 : q44 <= q43 ? Math.Round(((double)q44 / q43 * 100), 2) : 100;
+                        double r = q43 == 0 ? 0 : q44 <= q43 ? Math.Round((q44 / q43 * 100), 2) : 100;
 
                         return new
                         {
@@ -573,28 +571,28 @@ namespace JournalWork
                    .ThenBy(x => x.ClassNum)
                    .ThenBy(x => x.Class_)
                     .ToList<object>();
-            pet.metric.Total = 5;
+            category.metric.Total = 5;
             // The overall value is the unweighted mean of the row averages; with no rows it is 0.
-            pet.metric.Value = pet.metric.datail.Count == 0 ? 0 : pet.metric.datail.Sum(sl => (double)sl.Value) / pet.metric.datail.Count();
+            category.metric.Value = category.metric.detail.Count == 0 ? 0 : category.metric.detail.Sum(sl => (double)sl.Value) / category.metric.detail.Count();
         }
 
         //        2.2.25 %качества: Процентное отношение числа учащихся, обучающихся на «4» и «5», к числу учащихся, обучавшихся в данный период
 
         public static void CalculateKnowledgeQuality(ItemRoot period, List<Spisok> spisok)
         {
-            MonitoringCategory pet = MonitoringCategories.Categories.FirstOrDefault(c => c.Code == "knowledge_quality");
-            if (pet == null) return;
+            MonitoringCategory category = MonitoringCategories.Categories.FirstOrDefault(c => c.Code == "knowledge_quality");
+            if (category == null) return;
 
             // 1. Получаем детализированные данные
             List<object> detailsList = spisok.Where(m => m.Name == period.ID
                  && subjects.Any(f => m.Subj.ToLower().Contains(f)))
-                .GroupBy(pet => new { pet.Name, pet.Tutor, pet.Subj, pet.ClassNum, pet.Class_ })
+                .GroupBy(x => new { x.Name, x.Tutor, x.Subj, x.ClassNum, x.Class_ })
                 .Select(b =>
                 {
                     // The numerator is distinct students in the row with a ball of 4 or 5. The
                     // denominator is all distinct students in the row.
-                    int q22 = b.Where(m => m.ball == 4 || m.ball == 5).GroupBy(pet => new { pet.Student }).Count();
-                    int q21 = b.GroupBy(pet => new { pet.Student }).Count();
+                    int q22 = b.Where(m => m.ball == 4 || m.ball == 5).GroupBy(x => new { x.Student }).Count();
+                    int q21 = b.GroupBy(x => new { x.Student }).Count();
                     double r = q21 == 0 ? 0 : q22 <= q21 ? Math.Round(((double)q22 / q21 * 100), 2) : 100;
                     return new { b.Key.Name, b.Key.Tutor, b.Key.Subj, b.Key.Class_, b.Key.ClassNum, Value = q22, Total = q21, Percentage = r };
                 })
@@ -606,27 +604,27 @@ namespace JournalWork
             // Числитель (v): учащиеся, у которых по всем предметам «4» и «5»
             int v = spisok
                 .Where(m => m.Name == period.ID && subjects.Any(f => m.Subj.ToLower().Contains(f)))
-                .GroupBy(pet => new { pet.Student })
+                .GroupBy(x => new { x.Student })
                 .Count(g => g.All(m => m.ball == 4 || m.ball == 5));
 
             // Знаменатель (t): все учащиеся за период
             int t = spisok
                 .Where(m => m.Name == period.ID && subjects.Any(f => m.Subj.ToLower().Contains(f)))
-                .GroupBy(pet => new { pet.Student })
+                .GroupBy(x => new { x.Student })
                 .Count();
 
             // 2. Заполняем Metric
-            pet.metric.datail = detailsList; // Детализированные данные
-            pet.metric.Total = t;                 // Знаменатель
-            pet.metric.Value = v;                 // Числитель
+            category.metric.detail = detailsList; // Детализированные данные
+            category.metric.Total = t;                 // Знаменатель
+            category.metric.Value = v;                 // Числитель
         }
 
         //        2.2.26 %обученности : Процентное отношение суммы всех оценок(текущих по всем предметам, полученных учащимися в данный период, к количеству всех оценок за рассматриваемый период.
 
         public static void CalculateLearningLevel(ItemRoot period, List<Spisok> spisok)
         {
-            MonitoringCategory pet = MonitoringCategories.Categories.FirstOrDefault(c => c.Code == "learning_level");
-            if (pet == null) return;
+            MonitoringCategory category = MonitoringCategories.Categories.FirstOrDefault(c => c.Code == "learning_level");
+            if (category == null) return;
 
             // Общая выборка по периоду и предмету
             var query = spisok
@@ -636,16 +634,16 @@ namespace JournalWork
             // Формируем детализированные данные
             List<object> detailsList = spisok
                 .Where(m => m.Name == period.ID && subjects.Any(f => m.Subj.ToLower().Contains(f)) && m.sou > 0)
-                .GroupBy(pet => new { pet.Name, pet.Tutor, pet.Subj, pet.ClassNum, pet.Class_ })
+                .GroupBy(x => new { x.Name, x.Tutor, x.Subj, x.ClassNum, x.Class_ })
                 .Select(b =>
                 {
                     // Сумма показателей обученности (q22)
-                    double q22 = b.Sum(m => (double)m.sou);
+                    double q22 = b.Sum(m => m.sou);
                     // Количество записей с ненулевым показателем (q21)
                     int q21 = b.Where(st => st.sou > 0).Count();
                     // The percentage is the average sou times 100, capped at 100. A sum of 1.4
                     // over 2 rows gives 70.0; any average above 1 gives 100.
-                    double r = q21 == 0 ? 0 : q22 <= q21 ? Math.Round(((double)q22 / q21 * 100), 2) : 100;
+                    double r = q21 == 0 ? 0 : q22 <= q21 ? Math.Round((q22 / q21 * 100), 2) : 100;
                     // Результат
                     return new { b.Key.Name, b.Key.Tutor, b.Key.Subj, b.Key.Class_, b.Key.ClassNum, Value = q22, Total = q21, Percentage = r };
                 })
@@ -655,15 +653,15 @@ namespace JournalWork
                 .ToList<object>();
 
             // Сумма показателей обученности
-            double t = query.Sum(m => (double)m.sou);
+            double t = query.Sum(m => m.sou);
 
             int v = query.Where(st => st.sou > 0).Count();
             // Заполняем Metric
-            pet.metric.datail = detailsList;
+            category.metric.detail = detailsList;
             // Here Value holds the sum of sou and Total holds the count of rows with sou above
             // zero. Value/Total is therefore the average sou, unlike the student-count metrics.
-            pet.metric.Total = v;                 // Знаменатель
-            pet.metric.Value = t;                 // Числитель
+            category.metric.Total = v;                 // Знаменатель
+            category.metric.Value = t;                 // Числитель
         }
 
 

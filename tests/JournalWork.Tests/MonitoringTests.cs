@@ -73,7 +73,7 @@ namespace JournalWork.Tests
             Assert.Equal(60, Percent("avg_mark"));            // (4 + 2) / 2 of 5
             Assert.Equal(Math.Round(2.0 / 3 * 100, 2), Percent("knowledge_quality"));
             Assert.Equal(Math.Round(1.76 / 3 * 100, 2), Percent("learning_level"));
-            var schedule = MonitoringCategories.Categories.Single(c => c.Code == "schedule_fill").metric.datail;
+            var schedule = MonitoringCategories.Categories.Single(c => c.Code == "schedule_fill").metric.detail;
             object Get(object row, string name) => row.GetType().GetProperty(name).GetValue(row);
             Assert.Equal(new[] { "3-А:0/8", "7-А:6/8" }, schedule.Select(d => $"{Get(d, "Tutor")}:{Get(d, "Value")}/{Get(d, "Total")}"));
 
@@ -92,7 +92,7 @@ namespace JournalWork.Tests
             MonitoringModule.lessons.Add(new Lesson { Id = 41, GroupId = 4, IsoDateTime = Mon, TeacherName = T, LessonName = "Дроби" });
             MonitoringModule.events.Add(E(82, 0));
             MonitoringModule.CalculateAll(week, new ItemRoot { ID = "АП1" });
-            var plan = MonitoringCategories.Categories.Single(c => c.Code == "lesson_plan").metric.datail;
+            var plan = MonitoringCategories.Categories.Single(c => c.Code == "lesson_plan").metric.detail;
             Assert.Equal(new[] { "3/4", "1/1" }, plan.Where(d => (string)Get(d, "Subj") == "Алгебра").Select(d => $"{Get(d, "Value")}/{Get(d, "Total")}"));
         }
 
