@@ -55,20 +55,20 @@ namespace JournalWork {
         public int Actual { get; set; }           // Фактически запланированно уроков
 
         // Складные показатели
-        public int Delta { get { return Actual - Planned; } }
         /// <summary>
-        /// Positive minus negative: Planned 3 and Actual 5 give +2; Planned 4 and Actual 1 give -3.
+        /// Actual minus Planned: Planned 3 and Actual 5 give 2; Planned 4 and Actual 1 give -3.
         /// </summary>
-        public string DeltaStr { get { return Delta <= 0 ? Delta.ToString() : $"+{Delta}"; } }
+        public int Delta { get { return Actual - Planned; } }
         /// <summary>
         /// Only a positive delta gets a "+" sign. Zero is shown as "0" and a negative value already
         /// carries its own minus.
         /// </summary>
-        public string ErrorType { get { return Delta >= 0 ? "Лишний" : "Не хватает"; } }
+        public string DeltaStr { get { return Delta <= 0 ? Delta.ToString() : $"+{Delta}"; } }
         /// <summary>
         /// A delta of zero falls into the "Лишний" branch, just like a surplus. Only a negative
         /// delta reads "Не хватает".
         /// </summary>
+        public string ErrorType { get { return Delta >= 0 ? "Лишний" : "Не хватает"; } }
         public string WeekStr { get {
                 // The text takes the week number from WeekBegin only, e.g. "нед. 02: 04.09 –
                 // 10.09".

@@ -465,12 +465,8 @@ namespace JournalWork {
         [JsonPropertyName("calendar_lesson_id")]
         public long? CalendarLessonId { get; set; }
 
-        /// <summary>
-        /// The C# name differs from the JSON key. Code and the payload refer to this value by
-        /// different names.
-        /// </summary>
         [JsonPropertyName("calendar_plan_id")]
-        public long? CalendarnPlanId { get; set; }
+        public long? CalendarPlanId { get; set; }
 
         [JsonPropertyName("lesson_type")]
         public string LessonType { get; set; }

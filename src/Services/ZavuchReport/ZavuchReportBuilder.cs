@@ -476,7 +476,7 @@ namespace JournalWork.Services.ZavuchReport
             }
 
             // --- Ошибки в отметках за семестр (kod=9) — кратко, не более пяти учеников ---
-            var students = eSem.Where(e => e.kod == 9).Select(e => e.Student).Distinct().Take(5).ToList();
+            var students = eSem.Where(e => e.kod == SemestrPIAS.KodNoMarks).Select(e => e.Student).Distinct().Take(5).ToList();
             // At most five distinct students are listed, so the number in brackets never exceeds 5
             // even when more students have errors.
             if (students.Count > 0)
