@@ -415,63 +415,63 @@ namespace JournalWork.Services.ZavuchReport
             List<string> rems = new List<string>();
 
             // Фильтруем события по предмету + классу + учителю
-            List<Event_> empt = events.Where(e => e.Class_ == classUnit && e.Subj == subject && e.Tutor == teacher).ToList();
+            List<Event_> rowEvents = events.Where(e => e.Class_ == classUnit && e.Subj == subject && e.Tutor == teacher).ToList();
             List<Semestr_> eSem = semestrErrors.Where(e => e.Class_ == classUnit && e.Subj == subject && e.Tutor == teacher).ToList();
 
             // --- kod 85 (не выдано домашнее задание) ---
-            List<DateTime> upd85 = empt.Where(e => e.kod == 85).Select(e => e.dt.Date).Distinct().OrderBy(d => d).ToList();
-            if (upd85.Count > 0)
+            List<DateTime> days85 = rowEvents.Where(e => e.kod == 85).Select(e => e.dt.Date).Distinct().OrderBy(d => d).ToList();
+            if (days85.Count > 0)
             {
                 // The lesson total is the "ball" from the first matching homework statistics entry
                 // plus the days without homework. For example, ball 6 and 4 such days gives 10
                 // lessons, so 4·100/10 = 40%. That meets both thresholds and yields the percentage
                 // remark. Division is integer, so 3 of 8 gives 37%.
-                int lessonCount85 = (homeworkStat.FirstOrDefault(s => s.Class_ == classUnit && s.Subj == subject && s.Tutor == teacher)?.ball ?? 0) + upd85.Count;
-                int pct85 = lessonCount85 > 0 ? (upd85.Count * 100) / lessonCount85 : 0;
+                int lessonCount85 = (homeworkStat.FirstOrDefault(s => s.Class_ == classUnit && s.Subj == subject && s.Tutor == teacher)?.ball ?? 0) + days85.Count;
+                int pct85 = lessonCount85 > 0 ? (days85.Count * 100) / lessonCount85 : 0;
                 // Both conditions must hold. Three days at 100% still get listed by date rather
                 // than as a percentage.
-                if (pct85 >= 40 && upd85.Count >= 4)
+                if (pct85 >= 40 && days85.Count >= 4)
                 {
                     rems.Add($"{pct85}% уроков без дом.заданий");
                 }
-                else if (upd85.Count > 0)
+                else if (days85.Count > 0)
                 {
-                    var dates = string.Join(", ", upd85.Select(d => d.ToString("dd.MM.yyyy")));
+                    var dates = string.Join(", ", days85.Select(d => d.ToString("dd.MM.yyyy")));
                     rems.Add($"Не выдано дом.задание {dates}");
                 }
             }
 
             // --- kod 82 (нет темы урока) ---
-            List<DateTime> upd82 = empt.Where(e => e.kod == 82).Select(e => e.dt.Date).Distinct().OrderBy(d => d).ToList();
-            if (upd82.Count > 0)
+            List<DateTime> days82 = rowEvents.Where(e => e.kod == 82).Select(e => e.dt.Date).Distinct().OrderBy(d => d).ToList();
+            if (days82.Count > 0)
             {
-                var dates = string.Join(", ", upd82.Select(d => d.ToString("dd.MM.yyyy")));
+                var dates = string.Join(", ", days82.Select(d => d.ToString("dd.MM.yyyy")));
                 rems.Add($"Нет темы урока {dates}");
             }
 
             // --- kod 3 (нет отметок у учеников) ---
-            List<DateTime> upd3 = empt.Where(e => e.kod == 3).Select(e => e.dt.Date).Distinct().OrderBy(d => d).ToList();
-            if (upd3.Count > 0)
+            List<DateTime> days3 = rowEvents.Where(e => e.kod == 3).Select(e => e.dt.Date).Distinct().OrderBy(d => d).ToList();
+            if (days3.Count > 0)
             {
-                var dates = string.Join(", ", upd3.Select(d => d.ToString("dd.MM.yyyy")));
+                var dates = string.Join(", ", days3.Select(d => d.ToString("dd.MM.yyyy")));
                 rems.Add($"Нет отметок у учеников за {dates}");
             }
 
             // --- kod 88 (отметки за урок не в свой день) ---
-            List<DateTime> upd88 = empt.Where(e => e.kod == 88).Select(e => e.dt.Date).Distinct().OrderBy(d => d).ToList();
-            if (upd88.Count > 0)
+            List<DateTime> days88 = rowEvents.Where(e => e.kod == 88).Select(e => e.dt.Date).Distinct().OrderBy(d => d).ToList();
+            if (days88.Count > 0)
             {
-                var dates = string.Join(", ", upd88.Select(d => d.ToString("dd.MM.yyyy")));
+                var dates = string.Join(", ", days88.Select(d => d.ToString("dd.MM.yyyy")));
                 rems.Add($"Отметки за работу выставлены на другой день (даты урока: {dates})");
             }
 
             // --- kod 83 (нет ДЗ на следующий урок): только если нет замечаний по kod 85 ---
-            List<DateTime> upd83 = empt.Where(e => e.kod == 83).Select(e => e.dt.Date).Distinct().OrderBy(d => d).ToList();
+            List<DateTime> days83 = rowEvents.Where(e => e.kod == 83).Select(e => e.dt.Date).Distinct().OrderBy(d => d).ToList();
             // Remarks for homework missing for the next lesson are suppressed whenever any day
             // without homework was found for this class, subject and teacher.
-            if (upd83.Count > 0 && upd85.Count == 0)
+            if (days83.Count > 0 && days85.Count == 0)
             {
-                var dates = string.Join(", ", upd83.Select(d => d.ToString("dd.MM.yyyy")));
+                var dates = string.Join(", ", days83.Select(d => d.ToString("dd.MM.yyyy")));
                 rems.Add($"Нет ДЗ на следующий урок ({dates})");
             }
 
