@@ -72,8 +72,8 @@ namespace JournalWork {
         public string GusoevLogin { get; set; }
 
         /// <summary>
-        /// Non-nullable value-type properties such as this one make deserialization throw if the
-        /// payload sends null. A missing key leaves them at zero or false.
+        /// Non-nullable value-type properties such as this one read a JSON null, as well as a
+        /// missing key, as zero or false (the loader's null converters).
         /// </summary>
         [JsonPropertyName("age")]
         public int Age { get; set; }
@@ -100,8 +100,8 @@ namespace JournalWork {
         public ClassUnit class_unit { get; set; }
 
         /// <summary>
-        /// Properties typed object receive a JsonElement from System.Text.Json, not a typed value.
-        /// Reading them needs JsonElement accessors.
+        /// Properties typed object receive a plain value (long, double, string, bool or a list) from
+        /// the loader's ObjectToNativeConverter; a JSON object stays a JsonElement.
         /// </summary>
         [JsonPropertyName("previously_class_unit")]
         public object PreviouslyClassUnit { get; set; }
@@ -520,7 +520,7 @@ namespace JournalWork {
         public long Id { get; set; }
 
         /// <summary>
-        /// Non-nullable: an attendance record sent with a null reason fails the whole payload.
+        /// Non-nullable: a null reason is read as 0.
         /// </summary>
         [JsonPropertyName("absence_reason_id")]
         public int AbsenceReasonId { get; set; }
