@@ -187,10 +187,10 @@ namespace JournalWork.Services
                     // student with no marks in a subject gets an empty cell.
                     var parts = periodOrder
                         .Select(p => cols.ContainsKey(p) ? cols[p] : "-").ToList();
-                    var textv = string.Join("/", parts);
+                    var text = string.Join("/", parts);
                     if (cols.ContainsKey("Год"))
-                        textv += " | " + cols["Год"];
-                    row[i + 2] = textv;
+                        text += " | " + cols["Год"];
+                    row[i + 2] = text;
                 }
                 tbl.Rows.Add(row);
             }
