@@ -86,14 +86,12 @@ namespace JournalWork
 							// Knowledge quality counts distinct students, not marks: a student
 							// with only 4s and 5s in the group's subjects counts once, out of all
 							// distinct students graded in those subjects.
-							value_ = dsSpisok.Where((Spisok m) => m.Name == b.Key.Name && m.Tutor == b.Key.Tutor && subjNames.Contains(m.Subj)).GroupBy(x => new
+							var byStudent = dsSpisok.Where((Spisok m) => m.Name == b.Key.Name && m.Tutor == b.Key.Tutor && subjNames.Contains(m.Subj)).GroupBy(x => new
 							{
 								Student = x.Student
-							}).Count(g => g.All(m => m.ball == 4 || m.ball == 5));
-							total_ = dsSpisok.Where((Spisok m) => m.Name == b.Key.Name && m.Tutor == b.Key.Tutor && subjNames.Contains(m.Subj)).GroupBy(x => new
-							{
-								Student = x.Student
-							}).Count();
+							}).ToList();
+							value_ = byStudent.Count(g => g.All(m => m.ball == 4 || m.ball == 5));
+							total_ = byStudent.Count;
 							break;
 						}
 						case "system_fail":
@@ -185,14 +183,12 @@ namespace JournalWork
 						case "knowledge_quality":
 						{
 							List<dynamic> subjNames = b.Select(x => x.Subj).Distinct().ToList();
-							value_ = dsSpisok.Where((Spisok m) => m.Name == b.Key.Name && subjNames.Contains(m.Subj)).GroupBy(x => new
+							var byStudent = dsSpisok.Where((Spisok m) => m.Name == b.Key.Name && subjNames.Contains(m.Subj)).GroupBy(x => new
 							{
 								Student = x.Student
-							}).Count(g => g.All(m => m.ball == 4 || m.ball == 5));
-							total_ = dsSpisok.Where((Spisok m) => m.Name == b.Key.Name && subjNames.Contains(m.Subj)).GroupBy(x => new
-							{
-								Student = x.Student
-							}).Count();
+							}).ToList();
+							value_ = byStudent.Count(g => g.All(m => m.ball == 4 || m.ball == 5));
+							total_ = byStudent.Count;
 							break;
 						}
 						case "system_fail":

@@ -552,7 +552,7 @@ namespace JournalWork
                         double q43 = 5;
                         // Средний балл по группе
                         double q44 = b.Sum(m => m.avg) / b.Count();
-                        double r = q43 == 0 ? 0 : q44 <= q43 ? Math.Round((q44 / q43 * 100), 2) : 100;
+                        double r = q43 == 0 ? 0 : q44 <= q43 ? Math.Round(q44 / q43 * 100, 2) : 100;
 
                         return new
                         {
@@ -601,17 +601,15 @@ namespace JournalWork
                 .ThenBy(x => x.Class_)
                 .ToList<object>();
 
-            // Числитель (v): учащиеся, у которых по всем предметам «4» и «5»
-            int v = spisok
+            var byStudent = spisok
                 .Where(m => m.Name == period.ID && subjects.Any(f => m.Subj.ToLower().Contains(f)))
                 .GroupBy(x => new { x.Student })
-                .Count(g => g.All(m => m.ball == 4 || m.ball == 5));
+                .ToList();
+            // Числитель (v): учащиеся, у которых по всем предметам «4» и «5»
+            int v = byStudent.Count(g => g.All(m => m.ball == 4 || m.ball == 5));
 
             // Знаменатель (t): все учащиеся за период
-            int t = spisok
-                .Where(m => m.Name == period.ID && subjects.Any(f => m.Subj.ToLower().Contains(f)))
-                .GroupBy(x => new { x.Student })
-                .Count();
+            int t = byStudent.Count;
 
             // 2. Заполняем Metric
             category.metric.detail = detailsList; // Детализированные данные
@@ -643,7 +641,7 @@ namespace JournalWork
                     int q21 = b.Where(st => st.sou > 0).Count();
                     // The percentage is the average sou times 100, capped at 100. A sum of 1.4
                     // over 2 rows gives 70.0; any average above 1 gives 100.
-                    double r = q21 == 0 ? 0 : q22 <= q21 ? Math.Round((q22 / q21 * 100), 2) : 100;
+                    double r = q21 == 0 ? 0 : q22 <= q21 ? Math.Round(q22 / q21 * 100, 2) : 100;
                     // Результат
                     return new { b.Key.Name, b.Key.Tutor, b.Key.Subj, b.Key.Class_, b.Key.ClassNum, Value = q22, Total = q21, Percentage = r };
                 })
